@@ -1,0 +1,7 @@
+using Newtonsoft.Json;
+using NodaTime;
+using Xamarin.AndroidPlayer.Legacy;
+
+namespace Xamarin.AndroidPlayer
+{
+}
