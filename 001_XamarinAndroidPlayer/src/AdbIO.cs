@@ -152,7 +152,7 @@ namespace Xamarin.AndroidPlayer {
 		/// <summary>
 		/// Executes an adb shell command from within a socket and returned the results
 		/// </summary>
-		public static ProcessResult ExecuteShellCommand(string address, string[] args) {
+		public static ProcessResult ExecuteShellCommand(string address, params string[] args) {
 			var result = new ProcessResult() { ExitCode = -1 };
 
 			try {

@@ -143,7 +143,7 @@ namespace Xamarin.AndroidPlayer
 				Verb = Environment.OSVersion.Platform == PlatformID.Unix ? "sudo" : "runas"
 			};
 		}
-		public static ProcessStartInfo ProcessStartInfoAsInvoker (string command, string[] arguments)
+		public static ProcessStartInfo ProcessStartInfoAsInvoker (string command, params string[] arguments)
 		{
 			Logger.Log ("Executing command: {0} {1}", command, ConstructCommandLine (arguments));
 			// Redirection and environment editing both require shell execution to be off.
