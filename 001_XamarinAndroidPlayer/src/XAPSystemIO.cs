@@ -693,7 +693,8 @@ namespace Xamarin.AndroidPlayer
 
 		public static void DownloadManifest()
 		{
-			var url = "https://player-packages.example/device-packages/ManifestV1.json";
+			// XAP_MANIFEST_URL points the manifest, and through its BaseUrl the images, elsewhere.
+			var url = Environment.GetEnvironmentVariable("XAP_MANIFEST_URL") ?? "https://player-packages.example/device-packages/ManifestV1.json";
 			try
 			{
 				var json = Download.DownloadString(url);
@@ -852,6 +853,7 @@ namespace Xamarin.AndroidPlayer
 			/// </summary>
 			public static explicit operator VBoxIO.VM(InstalledDeviceJSON device)
 			{
+				if (device == null) return null;
 				return new VBoxIO.VM
 				{
 					Name = device.Name,
