@@ -733,8 +733,15 @@ namespace Xamarin.AndroidPlayer
 			return result;
 		}
 
+		/// <summary>
+		/// Ends VirtualBox's COM server; the next VBoxManage call starts a fresh one.
+		/// </summary>
 		public static void RestartVBox ()
 		{
+			foreach (var p in System.Diagnostics.Process.GetProcessesByName ("VBoxSVC")) {
+				p.Kill ();
+				p.WaitForExit ();
+			}
 		}
 
 		/// <summary>

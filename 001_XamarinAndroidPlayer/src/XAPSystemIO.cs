@@ -646,7 +646,7 @@ namespace Xamarin.AndroidPlayer
 			return retDictionary;
 		}
 
-		internal static void RemoveNamedDevice(string deviceName)
+		public static void RemoveNamedDevice(string deviceName)
 		{
 			VBoxIO.VM target = (VBoxIO.VM)InstalledDevices.FirstOrDefault(x => x.Name == deviceName);
 			// If the device doesn't exist in the VM list, look for it in VirtualBox to pick up legacy devices.

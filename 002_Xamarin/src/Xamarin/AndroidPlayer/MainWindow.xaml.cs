@@ -95,7 +95,7 @@ namespace Xamarin.AndroidPlayer
             Logger.Log("--- Device Manager started");
             // Asks VBoxManage for its version and logs its standard output before the window is
             // built.
-            Logger.Log("VirtualBox version {0}", VBoxIO.VBoxManage("--version").StandardOutput);
+            Logger.Log("VirtualBox version {0}", VBoxIO.VBoxManage(new string[] { "--version" }).StandardOutput);
             InitializeComponent();
             // The Refresh button reacts on mouse press through the preview event, and
             // RefreshManifest runs synchronously on the UI thread.
