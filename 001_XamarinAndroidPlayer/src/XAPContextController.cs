@@ -548,7 +548,7 @@ namespace Xamarin.AndroidPlayer {
 				// Maps the host's Windows zone to its TZDB id and then to the canonical id. Any
 				// failure is logged and leaves the guest zone unchanged.
 				var current = TimeZoneInfo.FindSystemTimeZoneById (TimeZoneInfo.Local.Id);
-				var mapping = TzdbDateTimeZoneSource.Default.MapTimeZoneId (current);
+				var mapping = TzdbDateTimeZoneSource.Default.WindowsToTzdbIds [current.Id];
 				AdbIO.SetProp (Context.Address, "persist.sys.timezone", TzdbDateTimeZoneSource.Default.CanonicalIdMap [mapping]);
 			} catch (Exception e) {
 				Logger.Log (e.ToString ());
