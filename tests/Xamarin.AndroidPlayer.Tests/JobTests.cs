@@ -55,7 +55,8 @@ namespace Xamarin.AndroidPlayer.Tests
 			TestEnvironment.Server.Slow = true;
 			try {
 				var run = d.Run ();
-				Thread.Sleep (300);
+				while (!File.Exists (file) || new FileInfo (file).Length == 0)
+					Thread.Sleep (10);
 				d.Pause ();
 				await run;
 				Assert.False (completed);
