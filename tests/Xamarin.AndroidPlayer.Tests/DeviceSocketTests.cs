@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Xamarin.AndroidPlayer.Tests
+{
+	/// <summary>AdbIO and AndroidInputConnector against sockets the test opens on this machine.</summary>
+	public class DeviceSocketTests
+	{
+		/// <summary>One adb server connection: answers each request with the next reply.</summary>
+		static Task<List<string>> FakeAdbServer (params string[] replies)
+		{
+			var listener = new TcpListener (IPAddress.Loopback, 5037);
+			listener.Start ();
+			return Task.Run (() => {
+				var requests = new List<string> ();
+				using (var client = listener.AcceptTcpClient ())
+				using (var s = client.GetStream ()) {
+					foreach (var reply in replies) {
+						var len = new byte [4];
+						s.ReadExactly (len);
+						var req = new byte [int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
+						s.ReadExactly (req);
+						requests.Add (Encoding.ASCII.GetString (req));
+						var r = Encoding.ASCII.GetBytes (reply);
+						s.Write (r, 0, r.Length);
+					}
+				}
+				listener.Stop ();
+				return requests;
+			});
+		}
+
+		[Fact]
+		public async Task ShellCommandGoesThroughTheAdbServer ()
+		{
+			var server = FakeAdbServer ("OKAY", "OKAY1.5\n");
+			var result = AdbIO.ExecuteShellCommand ("127.0.0.1", "getprop", "a \"b\"");
+			Assert.Equal (0, result.ExitCode);
+			Assert.Equal ("1.5", result.StandardOutput);
+			Assert.Equal (new[] { "host:transport:127.0.0.1:5555", "shell:\"getprop\" \"a \\\"b\\\"\"" }, await server);
+
+			// A refused request gives the server's message and no exit code 0.
+			server = FakeAdbServer ("FAIL0011permission denied");
+			result = AdbIO.ExecuteShellCommand ("127.0.0.1", "ls");
+			await server;
+			Assert.Equal (-1, result.ExitCode);
+			Assert.Equal ("permission denied", result.StandardError);
+		}
+
+		[Fact]
+		public void InputConnectorSendsTheTextProtocol ()
+		{
+			var listener = new TcpListener (IPAddress.Loopback, 22469);
+			listener.Start ();
+			try {
+				var connector = new AndroidInputConnector (new System.Drawing.Size (768, 1280), "127.0.0.1");
+				Assert.True (connector.connect ());
+				using (var client = listener.AcceptTcpClient ())
+				using (var reader = new StreamReader (client.GetStream ())) {
+					connector.sendKeyEvent (29, true);
+					connector.sendKeyEvent (29, false);
+					// A move is sent only while the button is down.
+					connector.sendMousePosition (1, 1);
+					connector.sendMouseDown (10, 20);
+					connector.sendMousePosition (11, 21);
+					connector.sendMouseUp (12, 22);
+					foreach (var line in new[] { "CONFIG:768:1280", "KBDPR:29:0", "KBDRL:29:1", "MSBPR:10:20", "MOUSE:11:21", "MSBRL:12:22" })
+						Assert.Equal (line, reader.ReadLine ());
+				}
+				connector.Disconnect ();
+			} finally {
+				listener.Stop ();
+			}
+		}
+	}
+}
