@@ -1,6 +1,6 @@
 /*
- * Small WPF helpers of the player: the application's name for dialogs, device-independent units
- * to screen pixels, and the mouse position read from Windows rather than from WPF.
+ * Small WPF helpers of the player: device-independent units to screen pixels, and the mouse
+ * position read from Windows rather than from WPF.
  */
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -8,11 +8,6 @@ using System.Windows.Media;
 
 namespace Xamarin.AndroidPlayer
 {
-	public static class ApplicationInfo
-	{
-		public const string ApplicationName = "Xamarin Android Player";
-	}
-
 	public static class DpiExtensions
 	{
 		/// <summary>

@@ -17,9 +17,14 @@ using System.Xml.Linq;
 
 namespace Xamarin.AndroidPlayer
 {
+	public static class ApplicationInfo
+	{
+		public const string ApplicationName = "Xamarin Android Player";
+	}
+
 	public static class WinUtils
 	{
-		const string ProductName = "Xamarin Android Player";
+		const string ProductName = ApplicationInfo.ApplicationName;
 
 		/// <summary>
 		/// Exits with code 1 after telling the user when VBoxManage can't be found.
