@@ -16,15 +16,44 @@ namespace Xamarin.AndroidPlayer.Tests
 		[Fact]
 		public void StartAndStopKeepAndClearThePID ()
 		{
-			var dev = DeviceTests.Install ("Pid Device");
+			DeviceTests.Install ("Pid Device");
+			var dev = Manager.RefreshInstalledDevices (new List<InstalledDevice> ()).Single (x => x.Name == "Pid Device");
+			// A harmless program stands for the player, which would start the machine and keep its id.
+			AppInfo.PlayerBinary = Path.Combine (AppContext.BaseDirectory, "VBoxManage");
+			dev.StartDevice ();
+			Assert.Equal (DeviceState.Running, dev.State);
 			VBoxIO.StartVM (dev.UUID);
 			Assert.Null (XAPSystemIO.GetDevicePID (dev));
-			Assert.True (XAPSystemIO.SetDevicePID (dev, 4321));
-			Assert.Equal (4321, XAPSystemIO.GetDevicePID (dev));
+			Assert.True (XAPSystemIO.SetDevicePID (dev, Environment.ProcessId));
+			Assert.Equal (Environment.ProcessId, XAPSystemIO.GetDevicePID (dev));
 			Assert.Equal ("127.0.0.1", XAPSystemIO.WaitForDeviceIP (dev).ToString ());
-			XAPSystemIO.ClearDevicePID (dev);
-			VBoxIO.StopVM (dev.UUID);
+
+			// Another window's copy finds the id through the machine, and leaves a process that isn't the player running.
+			var other = Manager.RefreshInstalledDevices (new List<InstalledDevice> ()).Single (x => x.Name == dev.Name);
+			other.StopDevice ();
+			Assert.Equal (DeviceState.Off, other.State);
 			Assert.Null (XAPSystemIO.GetDevicePID (dev));
+			Assert.False (VBoxIO.VMIsRunning (dev.UUID));
+		}
+
+		[Fact]
+		public void HostOnlyNetworkIsSetUpWhenMissing ()
+		{
+			Assert.Null (XAPSystemIO.FindXamarinInterface ());
+			HostOnlyNetworkMaker.SetupHostOnlyNetworking ();
+			var made = XAPSystemIO.FindXamarinInterface ();
+			Assert.Equal ("10.71.34.1", made.IPAddress.ToString ());
+			// Set up again, the adapter is kept.
+			HostOnlyNetworkMaker.SetupHostOnlyNetworking ();
+			Assert.Equal (made.Name, Assert.Single (VBoxIO.GetHostOnlyIFs ()).Name);
+
+			// An adapter on the subnet with another address is refused.
+			VBoxIO.VBoxManage (new[] { "hostonlyif", "ipconfig", made.Name, "--ip", "10.71.34.5" });
+			try {
+				Assert.Equal ("Subnet in use.", Assert.Throws<Exception> (() => HostOnlyNetworkMaker.SetupHostOnlyNetworking ()).Message);
+			} finally {
+				VBoxIO.VBoxManage (new[] { "hostonlyif", "ipconfig", made.Name, "--ip", "10.71.34.1" });
+			}
 		}
 
 		[Fact]

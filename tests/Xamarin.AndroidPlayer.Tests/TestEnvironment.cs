@@ -133,3 +133,12 @@ namespace Xamarin.AndroidPlayer.Tests
 		}
 	}
 }
+
+namespace Xamarin.AndroidPlayer
+{
+	/// <summary>The one WinUtils member HostOnlyNetworkMaker calls; the player's shows dialogs, which don't run here.</summary>
+	static class WinUtils
+	{
+		public static void CheckVBox () => VBoxIO.FindVBoxManageCommand ();
+	}
+}
