@@ -1,14 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
 namespace Xamarin.AndroidPlayer.Tests
 {
-	/// <summary>AdbIO and AndroidInputConnector against sockets the test opens on this machine.</summary>
+	/// <summary>AdbIO and AndroidInputConnector against sockets the test opens on this machine, and the player's key maps.</summary>
 	public class DeviceSocketTests
 	{
 		/// <summary>One adb server connection: answers each request with the next reply.</summary>
@@ -76,6 +79,20 @@ namespace Xamarin.AndroidPlayer.Tests
 			} finally {
 				listener.Stop ();
 			}
+		}
+
+		[Fact]
+		public void KeyMapsLoadFromThePlayersResources ()
+		{
+			// The player is built beside the other programs, in bin/<configuration>/ at the root.
+			var output = new DirectoryInfo (AppContext.BaseDirectory);
+			var player = Assembly.LoadFrom (Path.Combine (output.FullName, "../../../../../bin", output.Parent.Name, "AndroidPlayer.dll"));
+			var load = player.GetType ("Xamarin.AndroidPlayer.WinUtils").GetMethod ("LoadKeyMapFromResource");
+			var maps = new[] { "keymap", "keymapGB", "keymapCtrl" }
+				.Select (x => (Dictionary<string, int>)load.Invoke (null, new object[] { player, "WPFPlayer.data." + x + ".xml" })).ToList ();
+			Assert.Equal (30, maps [0] ["A"]);
+			Assert.Equal (41, maps [1] ["OemQuotes"]);
+			Assert.Equal (97, maps [2] ["RightCtrl"]);
 		}
 	}
 }
