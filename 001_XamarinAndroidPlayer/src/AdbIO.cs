@@ -102,9 +102,10 @@ namespace Xamarin.AndroidPlayer {
 
 		#region External Methods
 		public static string FindADB() {
-			// Candidates are checked in order: a running adb process, the SDK directory from the
-			// registry, then the bundled minimal_adb copy.
+			// Candidates are checked in order: a running adb process, the path in XAP_ADB, the SDK
+			// directory from the registry, then the bundled minimal_adb copy.
 			string pt = string.Empty, mp = pt, scMp = pt, pr = pt, hkcu = pt;
+			pt = Environment.GetEnvironmentVariable("XAP_ADB") ?? pt;
 			var p = Process.GetProcessesByName("adb").FirstOrDefault();
 			if(p != null) pr = p.MainModule.FileName;
 			mp = IO.Path.Combine(IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "minimal_adb\\adb.exe");

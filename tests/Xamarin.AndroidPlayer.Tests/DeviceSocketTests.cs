@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -29,6 +30,14 @@ namespace Xamarin.AndroidPlayer.Tests
 						var req = new byte [int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
 						s.ReadExactly (req);
 						requests.Add (Encoding.ASCII.GetString (req));
+						// A streamed install: accepted, then the APK's bytes, then the package manager's answer.
+						var size = Regex.Match (requests [^1], "-S (\\d+)$");
+						if (size.Success) {
+							s.Write (Encoding.ASCII.GetBytes ("OKAY"));
+							var apk = new byte [int.Parse (size.Groups [1].Value)];
+							s.ReadExactly (apk);
+							requests.Add (Encoding.ASCII.GetString (apk));
+						}
 						var r = Encoding.ASCII.GetBytes (reply);
 						s.Write (r, 0, r.Length);
 					}
@@ -53,6 +62,23 @@ namespace Xamarin.AndroidPlayer.Tests
 			await server;
 			Assert.Equal (-1, result.ExitCode);
 			Assert.Equal ("permission denied", result.StandardError);
+		}
+
+		[Fact]
+		public async Task ApkIsStreamedToThePackageManager ()
+		{
+			var apk = Path.Combine (TestEnvironment.Root, "app.apk");
+			File.WriteAllText (apk, "PK apk bytes");
+			var server = FakeAdbServer ("OKAY", "Success\n");
+			string error = null;
+			Assert.True (AdbIO.ParseAdbError (AdbIO.InstallApk (apk, "127.0.0.1"), ref error));
+			Assert.Equal (new[] { "host:transport:127.0.0.1:5555", "exec:cmd package 'install' -r -S 12", "PK apk bytes" }, await server);
+
+			// The package manager's refusal is what the player shows.
+			server = FakeAdbServer ("OKAY", "Failure [INSTALL_FAILED_OLDER_SDK]\n");
+			Assert.False (AdbIO.ParseAdbError (AdbIO.InstallApk (apk, "127.0.0.1"), ref error));
+			await server;
+			Assert.Equal ("App requires a higher SDK level", error);
 		}
 
 		[Fact]

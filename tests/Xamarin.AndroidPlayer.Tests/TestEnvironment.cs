@@ -14,7 +14,7 @@ using Xunit;
 namespace Xamarin.AndroidPlayer.Tests
 {
 	/// <summary>
-	/// Points the program's folders, the VirtualBox stand-in and the manifest URL at this run's own
+	/// Points the program's folders, the VirtualBox and adb stand-ins and the manifest URL at this run's own
 	/// temporary folder and HTTP listener, before any of the program's classes start.
 	/// </summary>
 	public static class TestEnvironment
@@ -31,6 +31,7 @@ namespace Xamarin.AndroidPlayer.Tests
 			Environment.SetEnvironmentVariable ("XDG_CONFIG_HOME", Path.Combine (Root, "config"));
 			Environment.SetEnvironmentVariable ("VBOX_USER_HOME", Path.Combine (Root, "vbox"));
 			Environment.SetEnvironmentVariable ("VBOX_INSTALL_PATH", AppContext.BaseDirectory);
+			Environment.SetEnvironmentVariable ("XAP_ADB", Path.Combine (AppContext.BaseDirectory, "adb"));
 			Server = new HttpServer ();
 			Environment.SetEnvironmentVariable ("XAP_MANIFEST_URL", Server.Url + "ManifestV1.json");
 			Server.Files ["ManifestV1.json"] = System.Text.Encoding.ASCII.GetBytes (ManifestJson);
