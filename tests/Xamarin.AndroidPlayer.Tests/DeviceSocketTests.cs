@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Xamarin.AndroidPlayer.Tests
 {
-	/// <summary>AdbIO and AndroidInputConnector against sockets the test opens on this machine, and the player's key maps.</summary>
+	/// <summary>AdbIO and AndroidInputConnector against sockets the test opens on this machine, and the player's key maps and version check.</summary>
 	public class DeviceSocketTests
 	{
 		/// <summary>One adb server connection: answers each request with the next reply.</summary>
@@ -107,18 +107,30 @@ namespace Xamarin.AndroidPlayer.Tests
 			}
 		}
 
+		/// <summary>The player is built beside the other programs, in bin/&lt;configuration&gt;/ at the root.</summary>
+		static readonly Assembly Player = Assembly.LoadFrom (Path.Combine (AppContext.BaseDirectory, "../../../../../bin", new DirectoryInfo (AppContext.BaseDirectory).Parent.Name, "AndroidPlayer.dll"));
+
 		[Fact]
 		public void KeyMapsLoadFromThePlayersResources ()
 		{
-			// The player is built beside the other programs, in bin/<configuration>/ at the root.
-			var output = new DirectoryInfo (AppContext.BaseDirectory);
-			var player = Assembly.LoadFrom (Path.Combine (output.FullName, "../../../../../bin", output.Parent.Name, "AndroidPlayer.dll"));
-			var load = player.GetType ("Xamarin.AndroidPlayer.WinUtils").GetMethod ("LoadKeyMapFromResource");
+			var load = Player.GetType ("Xamarin.AndroidPlayer.WinUtils").GetMethod ("LoadKeyMapFromResource");
 			var maps = new[] { "keymap", "keymapGB", "keymapCtrl" }
-				.Select (x => (Dictionary<string, int>)load.Invoke (null, new object[] { player, "WPFPlayer.data." + x + ".xml" })).ToList ();
+				.Select (x => (Dictionary<string, int>)load.Invoke (null, new object[] { Player, "WPFPlayer.data." + x + ".xml" })).ToList ();
 			Assert.Equal (30, maps [0] ["A"]);
 			Assert.Equal (41, maps [1] ["OemQuotes"]);
 			Assert.Equal (97, maps [2] ["RightCtrl"]);
+		}
+
+		[Fact]
+		public void VersionCheckAsksOnlyForANewerPlayer ()
+		{
+			var check = Player.GetType ("Xamarin.AndroidPlayer.WinUtils").GetMethod ("VersionCheck");
+			var manifest = new XAPSystemIO.ManifestJSON { Windows64Player = new XAPSystemIO.DevicePlayerJSON { Version = new Version (0, 1) } };
+			check.Invoke (null, new object[] { manifest });
+			// A newer player is offered; the question is a WPF dialog, which does not load here.
+			manifest.Windows64Player.Version = new Version (999, 0);
+			var asked = Assert.Throws<TargetInvocationException> (() => check.Invoke (null, new object[] { manifest }));
+			Assert.Contains ("PresentationFramework", asked.InnerException.Message);
 		}
 	}
 }
