@@ -296,8 +296,9 @@ namespace Xamarin.AndroidPlayer {
 				this.Close ();
 			}
 
-			// The device gets its rotation in quarter turns: zRot 270 is sent as 3.
-			XAPController.Rotate ((int)Context.zRot / 90);
+			// The device gets its rotation in quarter turns: zRot 270 is sent as 3. This first rotation is
+			// the initial check: it starts the boot poll, which marks the device booted.
+			XAPController.Rotate ((int)Context.zRot / 90, null, true);
 
 			// If the rectangle is not attached yet, ShowScreen, and with it the first RecreateGL,
 			// waits for its Loaded event, since RecreateGL returns 0 before that.

@@ -2,7 +2,8 @@
  * STAND-IN for the native OpenGL renderer that draws the device's screen into a subwindow of the
  * player's overlay. A renderer is not rebuilt here: this class takes the calls the player makes,
  * logs them and keeps only whether a subwindow exists, so the player runs without the native
- * library. The screen stays the overlay's plain rectangle.
+ * library. The screen stays the overlay's plain rectangle. As the native renderer does once it is
+ * up, it sets OPENGL_AVAILABLE to 1 for this process, which GLInit waits for.
  */
 using System;
 using System.Text;
@@ -25,6 +26,7 @@ namespace Xamarin.AndroidPlayer
 		public static int initOpenGLRenderer (int width, int height, StringBuilder model, int modelSize)
 		{
 			model.Clear ().Append ("GL stand-in");
+			Environment.SetEnvironmentVariable ("OPENGL_AVAILABLE", "1");
 			Logger.Log ("GL stand-in: renderer {0}x{1}", width, height);
 			return 1;
 		}

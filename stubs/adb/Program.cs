@@ -1,8 +1,10 @@
 /*
  * STAND-IN for the Android SDK's adb client, which is not on this machine. It speaks the adb
  * server's socket protocol on 127.0.0.1:5037 for the commands AdbIO runs through it:
- * "connect <ip>", "install -r <apk>" (the APK streamed to the device's package manager) and
- * "push <file> <folder>/" (the sync protocol), each after "-s <ip:port>" or on any one device.
+ * "start-server" (only checks that a server answers: none is started here), "version" (this
+ * client's own), "connect <ip>", "disconnect <ip>", "install -r <apk>" (the APK streamed to the
+ * device's package manager), "push <file> <folder>/" and "pull <file> <folder>" (the sync
+ * protocol), each after "-s <ip:port>" or on any one device.
  * As the real client does, it prints the device's answer on standard output, and a refusal as
  * "error: <message>" on standard error with exit code 1.
  */
@@ -18,9 +20,20 @@ if (a.Count > 1 && a [0] == "-s") {
 }
 try {
 	switch (a.FirstOrDefault ()) {
-	case "connect":
+	case "start-server":
 		using (var s = Open ()) {
-			Request (s, "host:connect:" + (a [1].Contains (':') ? a [1] : a [1] + ":5555"));
+			Request (s, "host:version");
+			ReadString (s);
+		}
+		break;
+	case "version":
+		Console.WriteLine ("Android Debug Bridge version 1.0.41 (stand-in)");
+		Console.WriteLine ("Installed as " + Environment.ProcessPath);
+		break;
+	case "connect":
+	case "disconnect":
+		using (var s = Open ()) {
+			Request (s, "host:" + a [0] + ":" + (a [1].Contains (':') ? a [1] : a [1] + ":5555"));
 			Console.WriteLine (ReadString (s));
 		}
 		break;
@@ -41,14 +54,25 @@ try {
 			for (int i = 0; i < data.Length; i += 65536)
 				Sync (s, "DATA", data [i..Math.Min (i + 65536, data.Length)]);
 			Sync (s, "DONE", BitConverter.GetBytes ((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds ()), false);
-			var reply = new byte [8];
-			s.ReadExactly (reply);
-			if (Encoding.ASCII.GetString (reply, 0, 4) != "OKAY") {
-				var message = new byte [BitConverter.ToInt32 (reply, 4)];
-				s.ReadExactly (message);
-				throw new Exception (Encoding.UTF8.GetString (message));
-			}
+			SyncReply (s, new byte [8]);
 			Console.WriteLine ("{0}: 1 file pushed.", a [1]);
+		}
+		break;
+	case "pull":
+		var local = Directory.Exists (a [2]) ? Path.Combine (a [2], Path.GetFileName (a [1])) : a [2];
+		using (var s = Transport ())
+		using (var received = new MemoryStream ()) {
+			Request (s, "sync:");
+			Sync (s, "RECV", Encoding.UTF8.GetBytes (a [1]));
+			var reply = new byte [8];
+			while (SyncReply (s, reply) == "DATA") {
+				var chunk = new byte [BitConverter.ToInt32 (reply, 4)];
+				s.ReadExactly (chunk);
+				received.Write (chunk);
+			}
+			File.WriteAllBytes (local, received.ToArray ());
+			Sync (s, "QUIT", []);
+			Console.WriteLine ("{0}: 1 file pulled.", a [1]);
 		}
 		break;
 	default:
@@ -92,6 +116,19 @@ static string ReadString (Stream s)
 	var text = new byte [Convert.ToInt32 (Encoding.ASCII.GetString (length), 16)];
 	s.ReadExactly (text);
 	return Encoding.UTF8.GetString (text);
+}
+
+/// Reads a sync reply's 4 letters and value into reply; a "FAIL" is followed by the message, which is thrown.
+static string SyncReply (Stream s, byte[] reply)
+{
+	s.ReadExactly (reply);
+	var id = Encoding.ASCII.GetString (reply, 0, 4);
+	if (id == "FAIL") {
+		var message = new byte [BitConverter.ToInt32 (reply, 4)];
+		s.ReadExactly (message);
+		throw new Exception (Encoding.UTF8.GetString (message));
+	}
+	return id;
 }
 
 /// A sync packet: 4 letters, then the body's length (little-endian) and the body, or the value alone.

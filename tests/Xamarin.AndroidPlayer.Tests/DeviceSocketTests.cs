@@ -27,9 +27,14 @@ namespace Xamarin.AndroidPlayer.Tests
 					foreach (var reply in replies) {
 						var len = new byte [4];
 						s.ReadExactly (len);
-						var req = new byte [int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
+						// After "sync:" come sync packets: 4 letters, the body's length (little-endian) and the body.
+						var sync = requests.Contains ("sync:");
+						var body = new byte [4];
+						if (sync)
+							s.ReadExactly (body);
+						var req = new byte [sync ? BitConverter.ToInt32 (body) : int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
 						s.ReadExactly (req);
-						requests.Add (Encoding.ASCII.GetString (req));
+						requests.Add ((sync ? Encoding.ASCII.GetString (len) + " " : "") + Encoding.ASCII.GetString (req));
 						// A streamed install: accepted, then the APK's bytes, then the package manager's answer.
 						var size = Regex.Match (requests [^1], "-S (\\d+)$");
 						if (size.Success) {
@@ -79,6 +84,17 @@ namespace Xamarin.AndroidPlayer.Tests
 			Assert.False (AdbIO.ParseAdbError (AdbIO.InstallApk (apk, "127.0.0.1"), ref error));
 			await server;
 			Assert.Equal ("App requires a higher SDK level", error);
+		}
+
+		[Fact]
+		public async Task ScreenshotIsPulledWithTheSyncProtocol ()
+		{
+			var folder = Directory.CreateDirectory (Path.Combine (TestEnvironment.Root, "shots")).FullName;
+			var server = FakeAdbServer ("OKAY", "OKAY", "DATA\u0003\0\0\0PNGDATA\u0001\0\0\0!DONE\0\0\0\0", "");
+			// As XAPContextController.TakeScreenshot pulls the capture into the chosen folder.
+			Assert.Equal (0, AdbIO.AdbCommand ("127.0.0.1", new[] { "pull", "/data/Dev Screenshot 1.png", folder }).ExitCode);
+			Assert.Equal (new[] { "host:transport:127.0.0.1:5555", "sync:", "RECV /data/Dev Screenshot 1.png", "QUIT " }, await server);
+			Assert.Equal ("PNG!", File.ReadAllText (Path.Combine (folder, "Dev Screenshot 1.png")));
 		}
 
 		[Fact]

@@ -32,6 +32,8 @@ namespace Xamarin.AndroidPlayer.Tests
 			Environment.SetEnvironmentVariable ("VBOX_USER_HOME", Path.Combine (Root, "vbox"));
 			Environment.SetEnvironmentVariable ("VBOX_INSTALL_PATH", AppContext.BaseDirectory);
 			Environment.SetEnvironmentVariable ("XAP_ADB", Path.Combine (AppContext.BaseDirectory, "adb"));
+			// AdbIO's start-server runs now, while no test's adb server listens to take its request.
+			RuntimeHelpers.RunClassConstructor (typeof (AdbIO).TypeHandle);
 			Server = new HttpServer ();
 			Environment.SetEnvironmentVariable ("XAP_MANIFEST_URL", Server.Url + "ManifestV1.json");
 			Server.Files ["ManifestV1.json"] = System.Text.Encoding.ASCII.GetBytes (ManifestJson);
