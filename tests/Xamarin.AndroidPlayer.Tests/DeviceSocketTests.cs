@@ -29,10 +29,10 @@ namespace Xamarin.AndroidPlayer.Tests
 						s.ReadExactly (len);
 						// After "sync:" come sync packets: 4 letters, the body's length (little-endian) and the body.
 						var sync = requests.Contains ("sync:");
-						var body = new byte [4];
+						var syncLength = new byte [4];
 						if (sync)
-							s.ReadExactly (body);
-						var req = new byte [sync ? BitConverter.ToInt32 (body) : int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
+							s.ReadExactly (syncLength);
+						var req = new byte [sync ? BitConverter.ToInt32 (syncLength) : int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)];
 						s.ReadExactly (req);
 						requests.Add ((sync ? Encoding.ASCII.GetString (len) + " " : "") + Encoding.ASCII.GetString (req));
 						// A streamed install: accepted, then the APK's bytes, then the package manager's answer.
