@@ -24,6 +24,12 @@ namespace Xamarin.AndroidPlayer {
 		const int defaultServerPort = 5037;
 		const int defaultDevicePort = 5555;
 		/// <summary>
+		/// A shell command whose device is dropped, missing or offline runs at most this many
+		/// times, shellRetryWait milliseconds apart.
+		/// </summary>
+		const int shellTries = 5;
+		const int shellRetryWait = 500;
+		/// <summary>
 		/// Executable path, filled lazily by the first AdbCommand call and reused afterwards.
 		/// </summary>
 		private static string _adb = null;
@@ -154,6 +160,10 @@ namespace Xamarin.AndroidPlayer {
 		/// Executes an adb shell command from within a socket and returned the results
 		/// </summary>
 		public static ProcessResult ExecuteShellCommand(string address, params string[] args) {
+			return ExecuteShellCommand(address, shellTries, args);
+		}
+
+		static ProcessResult ExecuteShellCommand(string address, int tries, string[] args) {
 			var result = new ProcessResult() { ExitCode = -1 };
 
 			try {
@@ -185,20 +195,23 @@ namespace Xamarin.AndroidPlayer {
 							result.StandardOutput = output.Trim();
 							result.ExitCode = 0;
 						}
-					} else if(Regex.IsMatch(resp, @"device '.*' not found")) {
+					} else if(tries > 1 && Regex.IsMatch(resp, @"device '.*' not found")) {
 						// If a package is updated while connected to the device it will be dropped. Reconnect when that happens.
 						AdbCommand(address, new string[] { "connect", address });
-						result = ExecuteShellCommand(address, args);
-					} else if(Regex.IsMatch(resp, @"device offline")) {
+						Thread.Sleep(shellRetryWait);
+						result = ExecuteShellCommand(address, tries - 1, args);
+					} else if(tries > 1 && Regex.IsMatch(resp, @"device offline")) {
 						// Retry when the device is offline, as can occur during an update.
-						result = ExecuteShellCommand(address, args);
+						Thread.Sleep(shellRetryWait);
+						result = ExecuteShellCommand(address, tries - 1, args);
 					}
 					result.StandardError = resp;
 				}
-			} catch(SocketException) {
+			} catch(SocketException) when(tries > 1) {
 				// If the device is restarted it can drop the connection
 				AdbCommand(address, new string[] { "connect", address });
-				result = ExecuteShellCommand(address, args);
+				Thread.Sleep(shellRetryWait);
+				result = ExecuteShellCommand(address, tries - 1, args);
 			} catch(Exception e) {
 				result.StandardError = e.Message;
 			}
@@ -249,10 +262,10 @@ namespace Xamarin.AndroidPlayer {
 		public static void SetProp(string address, string name, string value, bool verify=false) {
 			ExecuteShellCommand(address, new[] { "setprop", name, value });
 			if (verify) {
-				// The verify loop re-sends setprop while getprop differs, bounded by 50000 ticks
+				// The verify loop re-sends setprop while getprop differs, bounded by 50000 ms
 				// after the loop starts.
 				var end_time = DateTime.Now.Ticks;
-				while (GetProp(address, name) != value && (DateTime.Now.Ticks < end_time + 50000)) {
+				while (GetProp(address, name) != value && (DateTime.Now.Ticks < end_time + 50000 * TimeSpan.TicksPerMillisecond)) {
 					SetProp(address, name, value, false);
 				};
 			}

@@ -85,8 +85,9 @@ namespace Xamarin.AndroidPlayer{
 				Logger.Log ("Input connector failed: {0}", ex.ToString ());
 				return false;
 			}
-			connected = true;
-			return true;
+			// A CONFIG line that could not be written leaves the connector unconnected.
+			connected = sw != null;
+			return connected;
 		}
 
 		/// <summary>
@@ -140,7 +141,7 @@ namespace Xamarin.AndroidPlayer{
 		/// y, without rounding.
 		/// </summary>
 		public void sendMultiTouch(double x, double y, double inverseX, double inverseY){
-			sendCommand (string.Format ("MULTI:2:2:{0}:{1}:{2}:{3}", x,y, inverseX, inverseY));
+			sendCommand (string.Format (System.Globalization.CultureInfo.InvariantCulture, "MULTI:2:2:{0}:{1}:{2}:{3}", x,y, inverseX, inverseY));
 		}	
 	}
 }

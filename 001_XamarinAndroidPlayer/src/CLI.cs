@@ -16,9 +16,9 @@ namespace Xamarin.AndroidPlayer
 	public static class CLI
 	{
 		/// <summary>
-		/// Quotes each argument and backslash-escapes backslash, quote, *, ? and ! inside it, then
-		/// drops the leading space: {"a b", "c*"} gives "a b" "c\*", and an empty array gives an
-		/// empty string. Backslashes are replaced first so the ones added later are not doubled.
+		/// Quotes each argument and backslash-escapes backslash and quote inside it, then drops the
+		/// leading space: {"a b", "c*"} gives "a b" "c*", and an empty array gives an empty string.
+		/// Backslashes are replaced first so the ones added later are not doubled.
 		/// </summary>
 		public static String ConstructCommandLine (string[] arguments)
 		{
@@ -29,10 +29,7 @@ namespace Xamarin.AndroidPlayer
 				// when the command line is parsed.
 				string escapedArg = arg
 					.Replace ("\\", "\\\\")
-					.Replace ("\"", "\\\"")
-					.Replace ("*", "\\*")
-					.Replace ("?", "\\?")
-					.Replace ("!", "\\!");
+					.Replace ("\"", "\\\"");
 				cmd = cmd + " \"" + escapedArg + "\"";
 			}
 			return cmd.Trim ();
@@ -49,8 +46,8 @@ namespace Xamarin.AndroidPlayer
 				string output = "";
 				string error = "";
 				using (var process = new Process () { StartInfo = ProcessStartInfoAsInvoker (command, arguments) }) {
-					var outputDone = new ManualResetEvent (false);
-					var errorDone = new ManualResetEvent (false);
+					using var outputDone = new ManualResetEvent (false);
+					using var errorDone = new ManualResetEvent (false);
 					// Removes every inherited variable whose name is not in the list; null leaves
 					// the environment as it is.
 					if (environmentVariables != null) {

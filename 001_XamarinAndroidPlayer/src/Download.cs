@@ -252,9 +252,9 @@ namespace Xamarin.AndroidPlayer {
                 {
                     Logger.Log("Download of {0} completed.", this.address);
                     if (downloadCompleted != null) {
-                        // Awaited, so Run finishes only after the handlers' task does; after a
+                        // Awaited, so Run finishes only after every handler's task does; after a
                         // transfer they run on a pool thread rather than the caller's context.
-                        await downloadCompleted();
+                        await Task.WhenAll(downloadCompleted.GetInvocationList().Cast<DownloadCompletedDelegate>().Select(x => x()));
                     }
                 }
             }
@@ -290,6 +290,9 @@ namespace Xamarin.AndroidPlayer {
             // waiting out the timeout; the registration ends with this block.
             using (ct.Register(() => request.Abort(), useSynchronizationContext: false)) {
                 using (var response = (HttpWebResponse)request.GetResponse()) { // throws WebException
+                    // A server that ignores the range sends the whole file again, so it is written
+                    // from the start.
+                    if (response.StatusCode != HttpStatusCode.PartialContent) Progress = progress = 0;
                     using (Stream input = response.GetResponseStream()) {
                         // Create truncates a stale file on a fresh start, and Append continues
                         // after the bytes already written; FileShare.Read lets other readers open
@@ -315,7 +318,7 @@ namespace Xamarin.AndroidPlayer {
                                     // The final block reports even when the countdown hasn't run
                                     // out.
                                     if (chunk < 0 || Completed) {
-                                        progressChanged.Invoke(Progress);
+                                        progressChanged?.Invoke(Progress);
                                         chunk = DownloadSize / 100;
                                     }
                                 }

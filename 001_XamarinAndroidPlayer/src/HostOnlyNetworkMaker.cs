@@ -63,9 +63,8 @@ namespace Xamarin.AndroidPlayer
 				var nic = adapters.FirstOrDefault (x => x.Description == i.Name);
 				if (nic == null)
 				{
-					Logger.Log ("There are no NICs called {0} in NetworkInterface.GetAllNetworkInterfaces.", i.Name);
-					// This return also skips all DHCP setup below.
-					return;
+					// Thrown to the catch below, which logs it, so the DHCP setup still runs.
+					throw new Exception (string.Format ("There are no NICs called {0} in NetworkInterface.GetAllNetworkInterfaces.", i.Name));
 				}
 
 				Logger.Log ("Attempting to disable IP autoconfiguration on adapter {0}, known in the registry as {1}", i.Name, nic.Id);

@@ -76,7 +76,7 @@ namespace Xamarin.AndroidPlayer
 				try {
 					logStreamWriter.WriteLine (string.Format ("[{0}] {1}", DateTime.UtcNow.ToString ("yy-MM-dd HH:mm:ss.ff"), message));
 					logStream.Flush ();
-					logSize += message.Length;
+					logSize = (int) logStream.Position;
 				} catch(Exception) {
 					// logging should not throw any exceptions
 				}

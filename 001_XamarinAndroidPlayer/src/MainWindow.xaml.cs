@@ -86,6 +86,8 @@ namespace Xamarin.AndroidPlayer
 			this.XAPController = new XAPContextController(this.Context, Process.GetCurrentProcess().Id);
 			this.GLOverlay = new XAPGLOverlay(rectangle, this.Context, this.XAPController);
             this.settingsWindow = new XAPWindowSettings(XAPController);
+			this.GLOverlay.Activated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = true;});
+			this.GLOverlay.Deactivated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = false;});
 		}
 
 		private void Window_LocationChanged(object sender, EventArgs e)
@@ -99,6 +101,8 @@ namespace Xamarin.AndroidPlayer
 		private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
 		{
 			Logger.Log(e.Exception.ToString());
+			// Handled, so the app lives on until the VM is shut down and the process exits with 1.
+			e.Handled = true;
 			this.closeWindow(1);
 		}
 
@@ -377,7 +381,7 @@ namespace Xamarin.AndroidPlayer
 					// With Caps Lock on, a key whose virtual-key code reads as a letter (A to Z
 					// are 0x41 to 0x5A) is sent with LeftShift held, so the device types it in
 					// capitals. KeyReleaseEvent releases both in reverse order.
-					if (System.Windows.Input.Keyboard.IsKeyToggled(Key.CapsLock) && Char.IsLetter((char)KeyInterop.VirtualKeyFromKey(actualkey)))
+					if (System.Windows.Input.Keyboard.IsKeyToggled(Key.CapsLock) && Char.IsAsciiLetterUpper((char)KeyInterop.VirtualKeyFromKey(actualkey)))
 					{
 						this.Context.InputConnector.sendKeyEvent(this.mapKey(Key.LeftShift.ToString()), true);
 						this.Context.InputConnector.sendKeyEvent(this.mapKey(actualkey.ToString()), true);
@@ -411,7 +415,7 @@ namespace Xamarin.AndroidPlayer
 				GLOverlay.UpdateRotation(false);
 			}
 			
-			if (System.Windows.Input.Keyboard.IsKeyToggled(Key.CapsLock) && Char.IsLetter((char)KeyInterop.VirtualKeyFromKey(actualkey)))
+			if (System.Windows.Input.Keyboard.IsKeyToggled(Key.CapsLock) && Char.IsAsciiLetterUpper((char)KeyInterop.VirtualKeyFromKey(actualkey)))
 			{
 				// Workaround for bug when keyboard.capslock == true; and alpha-key is pressed
 				this.Context.InputConnector.sendKeyEvent(this.mapKey(actualkey.ToString()), false);
@@ -428,8 +432,6 @@ namespace Xamarin.AndroidPlayer
 		protected override void OnDeactivated(EventArgs e)
 		{
 			base.OnDeactivated(e);
-			this.GLOverlay.Activated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = true;});
-			this.GLOverlay.Deactivated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = false;});
 
 			// Every key still held when focus left gets a key-up on the device, and the list is
 			// emptied, so the device doesn't go on seeing pressed keys.
@@ -564,6 +566,7 @@ namespace Xamarin.AndroidPlayer
 			{
 				WinUtils.InformUser("Error", e.Message, ProductName, true);
 				this.closeWindow(1);
+				return;
 			}
 
 

@@ -22,7 +22,7 @@ namespace Xamarin.AndroidPlayer
 		
 		public static bool IsOSX() {
 			PlatformID p = System.Environment.OSVersion.Platform;
-			return p == PlatformID.Unix;
+			return p == PlatformID.MacOSX || OperatingSystem.IsMacOS();
 		}
 
 		public static string GetCulture()
@@ -36,7 +36,7 @@ namespace Xamarin.AndroidPlayer
 		{
 			// True as soon as any entry name starts with system/ in any letter case; an archive
 			// without such entries, or with no entries, gives false.
-			ZipFile zf = new ZipFile (fileName);
+			using ZipFile zf = new ZipFile (fileName);
 			foreach (ZipEntry ze in zf) {
 				if (ze.Name.StartsWith("system/", StringComparison.OrdinalIgnoreCase))
 					return true;
@@ -64,7 +64,8 @@ namespace Xamarin.AndroidPlayer
 				if (zRot != 0.0 && File.Exists(imagePath)) {
 					Logger.Log("Rotating {0} by {1}", imagePath, zRot);
 
-					using (Bitmap capture = new Bitmap (imagePath))
+					// Read through memory, so the file is not locked and can be saved over.
+					using (Bitmap capture = new Bitmap (new MemoryStream (File.ReadAllBytes (imagePath))))
 					{
 						switch ((int)zRot) {
 							case 90:

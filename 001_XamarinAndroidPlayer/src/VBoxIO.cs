@@ -37,11 +37,11 @@ namespace Xamarin.AndroidPlayer
 			}
 
 			public static bool operator < (IPAddress a, IPAddress b) {
-				return Enumerable.Range (0, a.GetAddressBytes ().Length).All(i => a.GetAddressBytes()[i] < b.GetAddressBytes()[i]);
+				return a.GetAddressBytes ().Zip (b.GetAddressBytes (), (x, y) => x.CompareTo (y)).FirstOrDefault (c => c != 0) < 0;
 			}
 
 			public static bool operator > (IPAddress a, IPAddress b) {
-				return !(a < b);
+				return b < a;
 			}
 
 			public static IPAddress operator & (IPAddress a, IPAddress b) {
@@ -381,10 +381,10 @@ namespace Xamarin.AndroidPlayer
 		}
 
 		/// <summary>
-		/// values[0] is the whole match, so field indices start at 1. A missing Auto-Reset line
-		/// gives an empty group and AutoReset false. The child list is trimmed before splitting, so
-		/// leading whitespace adds no empty first entry, while an empty list yields one empty
-		/// string.
+		/// values[0] is the whole match, so field indices start at 1. A missing Auto-Reset or
+		/// Encryption line gives an empty group, and AutoReset or Encryption false. The child list
+		/// is trimmed before splitting, so leading whitespace adds no empty first entry, while an
+		/// empty list yields one empty string.
 		/// </summary>
 		static Disk ParseDiskMatch (Match match)
 		{
@@ -401,7 +401,7 @@ namespace Xamarin.AndroidPlayer
 				FormatVariant = values [8],
 				Capacity = values [9],
 				Size = values [10],
-				Encryption = values [11] != "disabled",
+				Encryption = values [11] != "disabled" && values [11] != "",
 				InUseBy = new VM {
 					Name = values [12],
 					UUID = values [13]

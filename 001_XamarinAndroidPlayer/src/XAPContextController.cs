@@ -384,10 +384,10 @@ namespace Xamarin.AndroidPlayer {
 
 			// Check for living VMs
 			if (state != "poweroff" && state != "stopping") {
-				// Spins until VirtualBox reports the machine as running before the stop request is
-				// sent.
+				// Waits while VirtualBox reports the machine as starting, so the stop request goes
+				// to a running machine; a saved, aborted or paused one is not waited for.
 				do {
-				} while (!VBoxIO.VMIsRunning(Context.Device.UUID));
+				} while (!VBoxIO.VMIsRunning(Context.Device.UUID) && VBoxIO.GetVMDeviceState(Context.Device.UUID) == VBoxIO.VMState.Starting);
 
 				try {		
 					// Disconnect input just before stopping

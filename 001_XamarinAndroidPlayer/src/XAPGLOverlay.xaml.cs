@@ -149,11 +149,14 @@ namespace Xamarin.AndroidPlayer {
 
 		/// <summary>
 		/// Same conversion as OnLocationChanged, applied to both the corner and the size, so at
-		/// 150% a 400x300 target gives a 600x450 pixel window. Returns early when position and size
-		/// already match; otherwise the GL subwindow is destroyed before MoveWindow and
-		/// UpdateRotation(true) rebuilds it at the new size.
+		/// 150% a 400x300 target gives a 600x450 pixel window. Returns early while there is no
+		/// Owner, or when position and size already match; otherwise the GL subwindow is destroyed
+		/// before MoveWindow and UpdateRotation(true) rebuilds it at the new size.
 		/// </summary>
 		void OnSizeChanged () {
+			if (Owner == null)
+				return;
+
 			Point p = PlacementTarget.TranslatePoint (new Point (), Owner);
 			Point q = new Point (PlacementTarget.ActualWidth, PlacementTarget.ActualHeight);
 
@@ -282,7 +285,7 @@ namespace Xamarin.AndroidPlayer {
 		/// <summary>
 		/// Must run once this window has an HWND, since the handle read here is used by every later
 		/// RecreateGL. A failure in the controller's GL setup is shown to the user and closes the
-		/// window.
+		/// window, and nothing more is set up.
 		/// </summary>
 		public void GLInit () {
 			windowHandle = new System.Windows.Interop.WindowInteropHelper (this).Handle;
@@ -294,6 +297,7 @@ namespace Xamarin.AndroidPlayer {
 			} catch (Exception ex) {
 				WinUtils.InformUser ("OpenGL Error", ex.Message, ApplicationInfo.ApplicationName, true);
 				this.Close ();
+				return;
 			}
 
 			// The device gets its rotation in quarter turns: zRot 270 is sent as 3. This first rotation is
@@ -319,6 +323,8 @@ namespace Xamarin.AndroidPlayer {
 		/// </summary>
 		private void Rectangle_MouseDown (object sender, MouseButtonEventArgs e) {
 			Point p = correctCoords (MouseUtilities.CorrectGetPosition (rectangle));
+			// A drag's first step is measured from here, not from where the last one ended.
+			lastPosition = (Vector)p;
 			Context.InputConnector.sendMouseDown ((int)p.X, (int)p.Y);
 		}
 
@@ -405,11 +411,11 @@ namespace Xamarin.AndroidPlayer {
 		/// Sign-extended low and high words of lParam, used only in the log lines of WndProc.
 		/// </summary>
 		int getXLParam (IntPtr lParam) {
-			return (short)lParam.ToInt32 ();
+			return (short)lParam.ToInt64 ();
 		}
 
 		int getYLParam (IntPtr lParam) {
-			return (lParam.ToInt32 () >> 16);
+			return (short)(lParam.ToInt64 () >> 16);
 		}
 
 		/// <summary>

@@ -34,8 +34,8 @@ namespace Xamarin.AndroidPlayer
 		private const string MANIFEST_FILE = "manifest.json";
 		private const string INSTALLED_DEVICE_FILE = "userdevices.json";
 		/// <summary>
-		/// Empty JSON array, written as the device list the first time the list file is read and
-		/// found missing.
+		/// Empty JSON array, read as the device list while the list file is missing; the file is
+		/// written only when a list is assigned.
 		/// </summary>
 		private const string DEFAULT_INSTALLED_DEVICES = "[]";
 		private const int IPC_BASE_PORT = 10000;
@@ -148,9 +148,9 @@ namespace Xamarin.AndroidPlayer
 						deviceClasses = oldData.deviceClasses,
 						vms = VBoxIO.GetVMs()
 					};
-					// A legacy device whose class name is missing makes First throw, and the empty
-					// catch then leaves the new file unwritten. UUID stays null when no VM with
-					// that name lives in the storage library.
+					// A legacy device whose class name is missing makes First throw, and the catch
+					// then leaves the new file unwritten. UUID stays null when no VM with that name
+					// lives in the storage library.
 					InstalledDevices = Legacy.LegacySystemIO.InstalledDevices.devices
 						.Select(x => new InstalledDeviceJSON
 							{
@@ -166,8 +166,11 @@ namespace Xamarin.AndroidPlayer
 							})
 						.ToList();
 				}
-				catch
+				catch (Exception e)
 				{
+					// Nothing is written, so the legacy list is kept and the next start tries again.
+					Logger.Log("Migration of the legacy device list failed: {0}", e.ToString());
+					return;
 				}
 			}
 			try
@@ -249,10 +252,10 @@ namespace Xamarin.AndroidPlayer
 			{
 				lock (InstalledDevicesLock)
 				{
-					// The nested set takes the same lock again on the same thread, which Monitor
-					// allows.
+					// A missing file is not written here, so a legacy list that could not be migrated
+					// is not overwritten with an empty one.
 					if (!File.Exists(InstalledDevicesFile))
-						InstalledDevices = (List<InstalledDeviceJSON>)ReadJSON(DEFAULT_INSTALLED_DEVICES, typeof(List<InstalledDeviceJSON>));
+						return (List<InstalledDeviceJSON>)ReadJSON(DEFAULT_INSTALLED_DEVICES, typeof(List<InstalledDeviceJSON>));
 					return (List<InstalledDeviceJSON>)ReadJSON(File.ReadAllText(InstalledDevicesFile), typeof(List<InstalledDeviceJSON>));
 				}
 			}
@@ -395,7 +398,7 @@ namespace Xamarin.AndroidPlayer
 			}
 			catch (InvalidMachineNameException ex)
 			{
-				throw new InvalidMachineNameException(String.Format("Tried to create device with name {0} but name is not valid", vmName, ex));
+				throw new InvalidMachineNameException(String.Format("Tried to create device with name {0} but name is not valid", vmName), ex);
 			}
 		}
 
@@ -559,7 +562,7 @@ namespace Xamarin.AndroidPlayer
 			}
 			catch (Exception ex)
 			{
-				throw new XAPSystemIOException(String.Format("Can't rename device {0}. VBoxManage error: " + ex.Message.ToString(), fromDevice.Name));
+				throw new XAPSystemIOException(String.Format("Can't rename device {0}. VBoxManage error: {1}", fromDevice.Name, ex.Message));
 			}
 			VBoxIO.VBoxManage(new[] { "guestproperty", "set", fromDevice.UUID, "xap_vm_name", toDeviceName });
 			// The old entry is removed by name and the renamed copy is appended, so the device

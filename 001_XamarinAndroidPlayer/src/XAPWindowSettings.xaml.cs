@@ -107,7 +107,7 @@ namespace Xamarin.AndroidPlayer {
             Longitude.Text = values["gpsLong"]["valid"];
             Altitude.Text = values["gpsAlt"]["valid"];
             Accuracy.Text = values["gpsAcc"]["valid"];
-            AccuracySlider.Value = System.Convert.ToInt16(values["gpsAcc"]["valid"]);
+            AccuracySlider.Value = System.Convert.ToInt16(System.Convert.ToSingle(values["gpsAcc"]["valid"]));
             Bearing.Text = values["gpsCom"]["valid"];
             Compass.RenderTransform = new RotateTransform(System.Convert.ToSingle(values["gpsCom"]["valid"]));
         }
@@ -350,7 +350,9 @@ namespace Xamarin.AndroidPlayer {
 
         private void AccuracySlider_MouseUp(object sender, MouseButtonEventArgs e) {
             Accuracy.Text = Convert.ToInt16(AccuracySlider.Value).ToString();
-            // Only release sends the accuracy; press and move just show it in the text box.
+            // Only release sends the accuracy, which becomes the accepted value; press and move
+            // just show it in the text box.
+            values["gpsAcc"]["valid"] = Accuracy.Text;
             XAPController.SetAccuracy(Convert.ToInt16(AccuracySlider.Value));
         }
 

@@ -72,8 +72,10 @@ namespace Xamarin.AndroidPlayer
 				// DeviceID 7.
 				DeviceID = Int32.Parse (splits[splits.Length -1]);
 				key.SetValue ("*NdisDeviceType", 1, RegistryValueKind.DWord);
+				key.Close ();
 				return true;
 			}
+			key.Close ();
 			return false;
 		}
 		
@@ -114,6 +116,7 @@ namespace Xamarin.AndroidPlayer
 						++setValueCount;
 					}
 				}
+				parent.Close ();
 			}
 			else
 			{

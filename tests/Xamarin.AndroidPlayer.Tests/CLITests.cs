@@ -7,8 +7,10 @@ namespace Xamarin.AndroidPlayer.Tests
 		[Fact]
 		public void CommandLineQuotesAndEscapesEachArgument ()
 		{
-			Assert.Equal ("\"a b\" \"c\\*\" \"d\\\\e\"", CLI.ConstructCommandLine (new[] { "a b", "c*", "d\\e" }));
+			// A wildcard reaches the program as it is, with no backslash before it.
+			Assert.Equal ("\"a b\" \"c*?!\" \"d\\\\e\"", CLI.ConstructCommandLine (new[] { "a b", "c*?!", "d\\e" }));
 			Assert.Equal ("", CLI.ConstructCommandLine (new string[0]));
+			Assert.Equal ("a b c*?!", CLI.Run ("echo", new[] { "a b", "c*?!" }).StandardOutput);
 		}
 	}
 }

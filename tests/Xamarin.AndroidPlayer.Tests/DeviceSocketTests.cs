@@ -70,6 +70,35 @@ namespace Xamarin.AndroidPlayer.Tests
 		}
 
 		[Fact]
+		public async Task OfflineDeviceIsTriedAFewTimesThenReported ()
+		{
+			// Every connection's request is refused as an updating device's is.
+			var listener = new TcpListener (IPAddress.Loopback, 5037);
+			listener.Start ();
+			int connections = 0;
+			var server = Task.Run (() => {
+				try {
+					while (true)
+						using (var client = listener.AcceptTcpClient ())
+						using (var s = client.GetStream ()) {
+							connections++;
+							var len = new byte [4];
+							s.ReadExactly (len);
+							s.ReadExactly (new byte [int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)]);
+							s.Write (Encoding.ASCII.GetBytes ("FAIL000edevice offline"));
+						}
+				} catch (SocketException) {
+				}
+			});
+			var result = AdbIO.ExecuteShellCommand ("127.0.0.1", "getprop");
+			listener.Stop ();
+			await server;
+			Assert.Equal (-1, result.ExitCode);
+			Assert.Equal ("device offline", result.StandardError);
+			Assert.InRange (connections, 2, 10);
+		}
+
+		[Fact]
 		public async Task ApkIsStreamedToThePackageManager ()
 		{
 			var apk = Path.Combine (TestEnvironment.Root, "app.apk");

@@ -52,6 +52,29 @@ namespace Xamarin.AndroidPlayer.Tests
 		}
 
 		[Fact]
+		public void LegacyListIsKeptWhenItCannotBeMigrated ()
+		{
+			var userDevices = Path.Combine (XAPSystemIO.SupportDirectory, "userdevices.json");
+			var legacy = Legacy.LegacySystemIO.InstalledDevicesFile;
+			var saved = new[] { userDevices, legacy }.Select (x => File.Exists (x) ? File.ReadAllText (x) : null).ToList ();
+			try {
+				// The first start after an upgrade, with a legacy device whose class the manifest no longer has.
+				File.Delete (userDevices);
+				File.WriteAllText (legacy, "{'machines':[{'name':'Old Phone','class':'Retired','version':'4.2','imageversion':1,'api':17}]}");
+				typeof (XAPSystemIO).TypeInitializer.Invoke (null, null);
+				Assert.Empty (XAPSystemIO.InstalledDevices);
+				Assert.Equal ("Old Phone", Assert.Single (Legacy.LegacySystemIO.InstalledDevices.devices).Name);
+			} finally {
+				foreach (var (file, text) in new[] { userDevices, legacy }.Zip (saved)) {
+					if (text == null)
+						File.Delete (file);
+					else
+						File.WriteAllText (file, text);
+				}
+			}
+		}
+
+		[Fact]
 		public void RenameDuplicateResetAndDelete ()
 		{
 			var dev = Install ("Original");

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xamarin.AndroidPlayer.Management;
 using Xunit;
 
@@ -34,6 +35,14 @@ namespace Xamarin.AndroidPlayer.Tests
 			Assert.Equal (DeviceState.Off, other.State);
 			Assert.Null (XAPSystemIO.GetDevicePID (dev));
 			Assert.False (VBoxIO.VMIsRunning (dev.UUID));
+
+			// A machine that aborted is not waited for: the stop returns and the device is Off.
+			var stateFile = Path.Combine (Environment.GetEnvironmentVariable ("VBOX_USER_HOME"), "state.json");
+			var state = JObject.Parse (File.ReadAllText (stateFile));
+			state ["Machines"].Single (x => (string) x ["UUID"] == dev.UUID) ["State"] = "aborted";
+			File.WriteAllText (stateFile, state.ToString ());
+			Assert.True (Task.Run (other.StopDevice).Wait (TimeSpan.FromSeconds (60)));
+			Assert.Equal (DeviceState.Off, other.State);
 		}
 
 		[Fact]
@@ -43,9 +52,17 @@ namespace Xamarin.AndroidPlayer.Tests
 			HostOnlyNetworkMaker.SetupHostOnlyNetworking ();
 			var made = XAPSystemIO.FindXamarinInterface ();
 			Assert.Equal ("10.71.34.1", made.IPAddress.ToString ());
+			// Its DHCP server is made too, though no Windows NIC bears the adapter's name here.
+			var dhcp = Assert.Single (VBoxIO.GetDHCPs ());
+			Assert.True (dhcp.Enabled);
+			Assert.Equal ("10.71.34.2", dhcp.IP.ToString ());
 			// Set up again, the adapter is kept.
 			HostOnlyNetworkMaker.SetupHostOnlyNetworking ();
 			Assert.Equal (made.Name, Assert.Single (VBoxIO.GetHostOnlyIFs ()).Name);
+			// A DHCP server whose address lies inside its own lease range is replaced.
+			VBoxIO.VBoxManage (new[] { "dhcpserver", "modify", "--netname", dhcp.NetworkName, "--ip", "10.71.34.150" });
+			HostOnlyNetworkMaker.SetupHostOnlyNetworking ();
+			Assert.Equal ("10.71.34.2", Assert.Single (VBoxIO.GetDHCPs ()).IP.ToString ());
 
 			// An adapter on the subnet with another address is refused.
 			VBoxIO.VBoxManage (new[] { "hostonlyif", "ipconfig", made.Name, "--ip", "10.71.34.5" });
@@ -71,13 +88,15 @@ namespace Xamarin.AndroidPlayer.Tests
 			Assert.Equal (new Version (0, 6, 5), XAPSystemIO.Manifest.Windows64Player.Version);
 		}
 
-		[Fact]
-		public async Task ImageDownloadPausesAndResumesToTheWholeFile ()
+		[Theory]
+		[InlineData (false)]
+		[InlineData (true)]
+		public async Task ImageDownloadPausesAndResumesToTheWholeFile (bool serverIgnoresRange)
 		{
 			var body = new byte [400000];
 			new Random (2).NextBytes (body);
 			TestEnvironment.Server.Files ["big.zip"] = body;
-			var file = Path.Combine (TestEnvironment.Root, "big.zip");
+			var file = Path.Combine (TestEnvironment.Root, serverIgnoresRange + "big.zip");
 			var d = new Download (TestEnvironment.Server.Url + "device-packages/big.zip", file);
 			bool completed = false;
 			d.DownloadCompleted += () => { completed = true; return Task.CompletedTask; };
@@ -93,7 +112,13 @@ namespace Xamarin.AndroidPlayer.Tests
 			} finally {
 				TestEnvironment.Server.Slow = false;
 			}
-			await d.Run ();
+			// A server that ignores the range sends the whole file again.
+			TestEnvironment.Server.IgnoreRange = serverIgnoresRange;
+			try {
+				await d.Run ();
+			} finally {
+				TestEnvironment.Server.IgnoreRange = false;
+			}
 			Assert.True (completed);
 			Assert.Equal (body, File.ReadAllBytes (file));
 		}

@@ -83,6 +83,8 @@ namespace Xamarin.AndroidPlayer.Tests
 		public readonly string Url;
 		/// <summary>While set, a GET body is sent in small pieces with a pause between them.</summary>
 		public bool Slow;
+		/// <summary>While set, a Range header is ignored and the whole body is sent with 200.</summary>
+		public bool IgnoreRange;
 		readonly HttpListener listener = new HttpListener ();
 
 		public HttpServer ()
@@ -119,7 +121,7 @@ namespace Xamarin.AndroidPlayer.Tests
 				}
 				long from = 0;
 				var range = ctx.Request.Headers ["Range"];
-				if (range != null) {
+				if (range != null && !IgnoreRange) {
 					from = long.Parse (range.Substring ("bytes=".Length).TrimEnd ('-'));
 					ctx.Response.StatusCode = 206;
 				}

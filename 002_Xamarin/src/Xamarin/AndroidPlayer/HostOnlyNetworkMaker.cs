@@ -51,9 +51,8 @@ namespace Xamarin.AndroidPlayer
                 NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().ToList().FirstOrDefault(x => x.Description == i.Name);
                 if (nic == null)
                 {
-                    Logger.Log("There are no NICs called {0} in NetworkInterface.GetAllNetworkInterfaces.", i.Name);
-                    // Returning here also skips the DHCP server step further down.
-                    return;
+                    // Thrown to the catch below, which logs it, so the DHCP server step still runs.
+                    throw new Exception(String.Format("There are no NICs called {0} in NetworkInterface.GetAllNetworkInterfaces.", i.Name));
                 }
                 Logger.Log("Attempting to disable IP autoconfiguration on adapter {0}, known in the registry as {1}", i.Name, nic.Id);
                 int code = CLI.RunElevated(AppInfo.SetNetworkRegistryValuesBinary, new string[] { nic.Id }, int.MaxValue);

@@ -116,8 +116,8 @@ namespace Xamarin.AndroidPlayer
                 // A VM that is already off or stopping is left as it is.
                 if (vmState != "poweroff" && vmState != "stopping")
                 {
-                    // Wait until the VM has booted completely
-                    while (!VBoxIO.VMIsRunning(UUID));
+                    // Wait until a starting VM has booted completely
+                    while (!VBoxIO.VMIsRunning(UUID) && VBoxIO.GetVMDeviceState(UUID) == VBoxIO.VMState.Starting);
                     VBoxIO.StopVM(UUID);
 
 

@@ -148,8 +148,15 @@ namespace Xamarin.AndroidPlayer
             // second click cannot start another report.
             menuItem.IsEnabled = false;
 
-            var file = await Task.Run(() => BugTool.GenerateBugReport());
-            WinUtils.InformUser("Bug Report Generated", $"{file} has been saved.", "Xamarin Android Player");
+            try
+            {
+                var file = await Task.Run(() => BugTool.GenerateBugReport());
+                WinUtils.InformUser("Bug Report Generated", $"{file} has been saved.", "Xamarin Android Player");
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage(ex, "Failed to generate the bug report.");
+            }
             menuItem.IsEnabled = true;
             
         }
@@ -169,9 +176,9 @@ namespace Xamarin.AndroidPlayer
         {
             var item = (MenuItem)sender;
             var button = (InstalledDevice)item.DataContext;
-            // Replaces a details window that is no longer loaded, so Show gets a live window
-            // instead of a closed one.
-            if (!deviceInfo.Value.IsLoaded) deviceInfo = new Lazy<DeviceInfo>();
+            // Replaces a details window that was shown and is no longer loaded, so Show gets a live
+            // window instead of a closed one.
+            if (deviceInfo.IsValueCreated && !deviceInfo.Value.IsLoaded) deviceInfo = new Lazy<DeviceInfo>();
             deviceInfo.Value.Show(button);
         }
 
@@ -395,9 +402,20 @@ namespace Xamarin.AndroidPlayer
         {
             var item = (MenuItem)sender;
             var button = (InstalledDevice)item.DataContext;
-            // Resetting is refused while the device runs. After the confirmation, only
-            // XAPSystemIOException is caught, and the lists are not refreshed.
-            if (VBoxIO.VMIsRunning(button.UUID))
+            // Resetting is refused while the device runs, or when the running check fails, as the
+            // delete does. After the confirmation, only XAPSystemIOException is caught, and the
+            // lists are not refreshed.
+            bool isRunning;
+            try
+            {
+                isRunning = VBoxIO.VMIsRunning(button.UUID);
+            }
+            catch (Exception e)
+            {
+                ErrorMessage(e, "Failed to list running devices, assuming device is running.");
+                return;
+            }
+            if (isRunning)
             {
                 WinUtils.InformUser("Running Device", $"Can't factory reset a running device, please stop {button.Name} before retrying.", "Xamarin Android Player");
                 return;

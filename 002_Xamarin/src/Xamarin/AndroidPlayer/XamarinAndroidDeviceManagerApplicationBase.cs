@@ -80,7 +80,7 @@ namespace Xamarin.AndroidPlayer {
                 if (zipfile == null || name == null || cls == null)
                 {
                     Console.WriteLine("Format for installing a device is 'DeviceManager.exe /install /zip=myDevice.zip /name=\"MyDevice\" /class=\"Nexus 4\"'");
-                    Environment.Exit(0);
+                    Environment.Exit(1);
                 }
                 Console.WriteLine("Installing Device, DO NOT INTERRUPT THIS PROCESS OR BAD THINGS WILL HAPPEN");
                 try
