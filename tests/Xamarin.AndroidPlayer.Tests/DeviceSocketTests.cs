@@ -87,7 +87,7 @@ namespace Xamarin.AndroidPlayer.Tests
 							s.ReadExactly (new byte [int.Parse (Encoding.ASCII.GetString (len), System.Globalization.NumberStyles.HexNumber)]);
 							s.Write (Encoding.ASCII.GetBytes ("FAIL000edevice offline"));
 						}
-				} catch (SocketException) {
+				} catch (Exception e) when (e is SocketException || e is InvalidOperationException) {
 				}
 			});
 			var result = AdbIO.ExecuteShellCommand ("127.0.0.1", "getprop");
