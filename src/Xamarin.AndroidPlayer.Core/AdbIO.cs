@@ -110,24 +110,24 @@ namespace Xamarin.AndroidPlayer {
 		public static string FindADB() {
 			// Candidates are checked in order: a running adb process, the path in XAP_ADB, the SDK
 			// directory from the registry, then the bundled minimal_adb copy.
-			string pt = string.Empty, mp = pt, scMp = pt, pr = pt, hkcu = pt;
-			pt = Environment.GetEnvironmentVariable("XAP_ADB") ?? pt;
+			string envPath = string.Empty, bundledPath = envPath, sdkPath = envPath, processPath = envPath, sdkDirectory = envPath;
+			envPath = Environment.GetEnvironmentVariable("XAP_ADB") ?? envPath;
 			var p = Process.GetProcessesByName("adb").FirstOrDefault();
-			if(p != null) pr = p.MainModule.FileName;
-			mp = IO.Path.Combine(IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "minimal_adb\\adb.exe");
+			if(p != null) processPath = p.MainModule.FileName;
+			bundledPath = IO.Path.Combine(IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "minimal_adb\\adb.exe");
 			try {
-				hkcu = Convert.ToString(Microsoft.Win32.Registry.GetValue(
+				sdkDirectory = Convert.ToString(Microsoft.Win32.Registry.GetValue(
 					@"HKEY_CURRENT_USER\Software\Novell\Mono for Android", "AndroidSdkDirectory", null));
 				// Takes the first adb.exe found anywhere under the SDK directory; any registry or
 				// search failure leaves this empty.
-				scMp = string.IsNullOrEmpty(hkcu) ? "" : IO.Directory.GetFiles(hkcu, "adb.exe", IO.SearchOption.AllDirectories)[0];
+				sdkPath = string.IsNullOrEmpty(sdkDirectory) ? "" : IO.Directory.GetFiles(sdkDirectory, "adb.exe", IO.SearchOption.AllDirectories)[0];
 			} catch { }
 
-			if(IO.File.Exists(pr)) return pr;
-			if(IO.File.Exists(pt)) return pt;
-			if(IO.File.Exists(scMp)) return scMp;
+			if(IO.File.Exists(processPath)) return processPath;
+			if(IO.File.Exists(envPath)) return envPath;
+			if(IO.File.Exists(sdkPath)) return sdkPath;
 			// The bundled path is the fallback and is returned without an existence check.
-			return mp;
+			return bundledPath;
 		}
 
 		/// <summary>
@@ -182,13 +182,13 @@ namespace Xamarin.AndroidPlayer {
 						if(Request(sock, req, out resp)) {
 							int length = -1;
 							string output = "";
-							byte[] count = new byte[4096];
+							byte[] buffer = new byte[4096];
 
 							// The server closes the socket when the shell exits, so a zero-length
 							// Receive marks the end of output.
 							while(length != 0) {
-								length = sock.Receive(count);
-								string data = defaultEncoding.GetString(count, 0, length);
+								length = sock.Receive(buffer);
+								string data = defaultEncoding.GetString(buffer, 0, length);
 								output += String.IsNullOrEmpty(data) ? "" : data;
 							}
 
@@ -264,8 +264,8 @@ namespace Xamarin.AndroidPlayer {
 			if (verify) {
 				// The verify loop re-sends setprop while getprop differs, bounded by 50000 ms
 				// after the loop starts.
-				var end_time = DateTime.Now.Ticks;
-				while (GetProp(address, name) != value && (DateTime.Now.Ticks < end_time + 50000 * TimeSpan.TicksPerMillisecond)) {
+				var start_time = DateTime.Now.Ticks;
+				while (GetProp(address, name) != value && (DateTime.Now.Ticks < start_time + 50000 * TimeSpan.TicksPerMillisecond)) {
 					SetProp(address, name, value, false);
 				};
 			}

@@ -21,7 +21,7 @@ namespace Xamarin.AndroidPlayer{
 		private bool connected;
 		private System.Drawing.Size resolution;
 
-		public AndroidInputConnector (System.Drawing.Size resolution) : this(resolution, (string) null)
+		public AndroidInputConnector (System.Drawing.Size resolution) : this(resolution, null)
 		{
 		}
 

@@ -114,12 +114,11 @@ namespace Xamarin.AndroidPlayer
           
             CLI.Run ("powershell.exe", new [] {"dxdiag", "/t", path }, int.MaxValue);
             // Polls File.Exists without sleeping. It stops as soon as dxdiag.txt appears or once
-            // 15 seconds' worth of ticks have passed since start, and the method returns either
-            // way.
+            // CommandTimeoutMS has passed since start, and the method returns either way.
             do {
                 if (File.Exists (path))
                     break;
-            } while (DateTime.Now.Ticks < (start + TimeSpan.TicksPerSecond * 15));
+            } while (DateTime.Now.Ticks < (start + TimeSpan.TicksPerMillisecond * CommandTimeoutMS));
         }
        
 

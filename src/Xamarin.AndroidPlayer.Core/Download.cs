@@ -58,8 +58,8 @@ namespace Xamarin.AndroidPlayer {
                 do
                 {
                     comparand = handler;
-                    DownloadCompletedDelegate delegate3 = (DownloadCompletedDelegate)Delegate.Combine(comparand, value);
-                    handler = Interlocked.CompareExchange<DownloadCompletedDelegate>(ref this.downloadCompleted, delegate3, comparand);
+                    DownloadCompletedDelegate combined = (DownloadCompletedDelegate)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange<DownloadCompletedDelegate>(ref this.downloadCompleted, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -71,8 +71,8 @@ namespace Xamarin.AndroidPlayer {
                 do
                 {
                     comparand = handler;
-                    DownloadCompletedDelegate delegate3 = (DownloadCompletedDelegate)Delegate.Remove(comparand, value);
-                    handler = Interlocked.CompareExchange<DownloadCompletedDelegate>(ref this.downloadCompleted, delegate3, comparand);
+                    DownloadCompletedDelegate remaining = (DownloadCompletedDelegate)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange<DownloadCompletedDelegate>(ref this.downloadCompleted, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -88,8 +88,8 @@ namespace Xamarin.AndroidPlayer {
                 do
                 {
                     comparand = handler;
-                    ProgressChangedDelegate delegate3 = (ProgressChangedDelegate)Delegate.Combine(comparand, value);
-                    handler = Interlocked.CompareExchange<ProgressChangedDelegate>(ref this.progressChanged, delegate3, comparand);
+                    ProgressChangedDelegate combined = (ProgressChangedDelegate)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange<ProgressChangedDelegate>(ref this.progressChanged, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -100,8 +100,8 @@ namespace Xamarin.AndroidPlayer {
                 do
                 {
                     comparand = handler;
-                    ProgressChangedDelegate delegate3 = (ProgressChangedDelegate)Delegate.Remove(comparand, value);
-                    handler = Interlocked.CompareExchange<ProgressChangedDelegate>(ref this.progressChanged, delegate3, comparand);
+                    ProgressChangedDelegate remaining = (ProgressChangedDelegate)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange<ProgressChangedDelegate>(ref this.progressChanged, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -206,11 +206,11 @@ namespace Xamarin.AndroidPlayer {
                         // a network share root comes back without one.
                         if (!drive.EndsWith("\\")) drive += "\\";
 
-                        ulong a, b, c;
-                        // Compares the first output, the bytes available to the caller, against
-                        // the scaled size.
-                        low = Download.GetDiskFreeSpaceEx(drive, out a, out b, out c)
-                            && a < DownloadSize * freeSpaceMultiplier;
+                        ulong freeBytesAvailable, totalBytes, totalFreeBytes;
+                        // Compares the bytes available to the caller, not the disk's total free
+                        // bytes, against the scaled size.
+                        low = Download.GetDiskFreeSpaceEx(drive, out freeBytesAvailable, out totalBytes, out totalFreeBytes)
+                            && freeBytesAvailable < DownloadSize * freeSpaceMultiplier;
                     }
                 } catch { }
                 if (low)
@@ -314,7 +314,7 @@ namespace Xamarin.AndroidPlayer {
                                 // reset to 10,000; after two full 8,192-byte reads it reaches
                                 // -6,384 and triggers a report.
                                 chunk -= received;
-                                if (!(progressChanged == null)) {
+                                if (progressChanged != null) {
                                     // The final block reports even when the countdown hasn't run
                                     // out.
                                     if (chunk < 0 || Completed) {

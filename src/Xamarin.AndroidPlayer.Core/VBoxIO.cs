@@ -139,14 +139,14 @@ namespace Xamarin.AndroidPlayer
 		{
 			char sep = Path.PathSeparator;
 			string maybePath = Environment.GetEnvironmentVariable ("PATH");
-			string iP = Environment.GetEnvironmentVariable ("VBOX_INSTALL_PATH");
-			string msiIP = Environment.GetEnvironmentVariable ("VBOX_MSI_INSTALL_PATH");
+			string installPath = Environment.GetEnvironmentVariable ("VBOX_INSTALL_PATH");
+			string msiInstallPath = Environment.GetEnvironmentVariable ("VBOX_MSI_INSTALL_PATH");
 
 			List<string> pathsToSearch = new List<string> ();
-			if (iP != null)
-				pathsToSearch.Add (iP);
-			if (msiIP != null)
-				pathsToSearch.Add (msiIP);
+			if (installPath != null)
+				pathsToSearch.Add (installPath);
+			if (msiInstallPath != null)
+				pathsToSearch.Add (msiInstallPath);
 
 			pathsToSearch.AddRange (maybePath.Split (sep));
 

@@ -65,9 +65,8 @@ namespace Xamarin.AndroidPlayer
                 {
                     return DeviceSize;
                 }
-                var rct = DeviceRect;
                 // Height and width are swapped to give the on-screen size for a sideways device.
-                return new Size (rct.Height, DeviceRect.Width);
+                return new Size (DeviceRect.Height, DeviceRect.Width);
             }
         }
 

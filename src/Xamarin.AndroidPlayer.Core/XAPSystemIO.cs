@@ -337,11 +337,10 @@ namespace Xamarin.AndroidPlayer
 				VBoxIO.VBoxManage(new string[] { "internalcommands", "sethduuid", medium });
 			}
 
-			ProcessResult re = null;
 			var vboxinput = new string[] { "storageattach", vmUUID, "--storagectl", "IDE", "--port", port.ToString(), "--device", device.ToString(), "--type", "hdd", "--medium", medium };
 			try
 			{
-				re = VBoxIO.VBoxManage(vboxinput);
+				VBoxIO.VBoxManage(vboxinput);
 			}
 			catch (UUIDClashException ex)
 			{
