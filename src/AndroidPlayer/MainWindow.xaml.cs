@@ -86,8 +86,8 @@ namespace Xamarin.AndroidPlayer
 			this.XAPController = new XAPContextController(this.Context, Process.GetCurrentProcess().Id);
 			this.GLOverlay = new XAPGLOverlay(rectangle, this.Context, this.XAPController);
             this.settingsWindow = new XAPWindowSettings(XAPController);
-			this.GLOverlay.Activated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = true;});
-			this.GLOverlay.Deactivated += new EventHandler((xx, yy) => {this.settingsWindow.Topmost = false;});
+			this.GLOverlay.Activated += new EventHandler((sender, args) => {this.settingsWindow.Topmost = true;});
+			this.GLOverlay.Deactivated += new EventHandler((sender, args) => {this.settingsWindow.Topmost = false;});
 		}
 
 		private void Window_LocationChanged(object sender, EventArgs e)
@@ -210,7 +210,7 @@ namespace Xamarin.AndroidPlayer
 
 		public void OnDrop(object sender, DragEventArgs e)
 		{
-			const string instructMessage1 = "Installing a zip will cause the machine to shutdown. ";
+			const string zipInstallWarning = "Installing a zip will cause the machine to shutdown. ";
 
 			if (this.deviceBusy)
 			{
@@ -230,7 +230,7 @@ namespace Xamarin.AndroidPlayer
 			Action installAction = null;
 			// Zip installs keep the warning that the machine will shut down in front of the
 			// question; the APK case clears it.
-			var fileInstallPrompt = instructMessage1;
+			var fileInstallPrompt = zipInstallWarning;
 
 			switch (System.IO.Path.GetExtension(filePath).ToLower())
 			{
@@ -369,12 +369,12 @@ namespace Xamarin.AndroidPlayer
 					{Key.D4, () => {this.ChangeZoomLevel(0.25f);}}
                 };
 					
-				Action a;
+				Action shortcut;
 				// When Ctrl is held but the key is not a shortcut, it is still sent to the device,
 				// and mapKey then tries the Ctrl key map first.
-				if (WinUtils.ModKeyPressed(ModifierKeys.Control) && keyDic.TryGetValue(actualkey, out a))
+				if (WinUtils.ModKeyPressed(ModifierKeys.Control) && keyDic.TryGetValue(actualkey, out shortcut))
 				{
-					a();
+					shortcut();
 				}
 				else
 				{
@@ -575,7 +575,7 @@ namespace Xamarin.AndroidPlayer
 			this.settingsWindow.setIP(this.Context.Address);
 			// After boot, every change of window state, such as minimising or restoring, sends the
 			// Power key to the device.
-			this.StateChanged += (x, y) => {
+			this.StateChanged += (sender, args) => {
 				if (this.XAPController.GetBootStatus())
 				{
 					this.XAPController.UseHardwareKey("Power");

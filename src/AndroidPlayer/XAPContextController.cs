@@ -186,11 +186,11 @@ namespace Xamarin.AndroidPlayer {
 			Context.opengl_enabled = false;
 			// Derives a sibling log file, e.g. a LogPath of C:\logs\xap.log gives
 			// C:\logs\xap_opengl.log.
-			var lp = Path.Combine (Path.GetDirectoryName (Logger.LogPath), Path.GetFileNameWithoutExtension (Logger.LogPath)) + "_opengl.log";
+			var glLogPath = Path.Combine (Path.GetDirectoryName (Logger.LogPath), Path.GetFileNameWithoutExtension (Logger.LogPath)) + "_opengl.log";
 
 			Logger.Log ("Initialize renderer...");
 			try {
-				result = GL.initLibrary (lp);
+				result = GL.initLibrary (glLogPath);
 			} catch (DllNotFoundException e) {
 				throw new DllNotFoundException ("An OpenGL DLL is missing: " + e);
 			} 
@@ -255,26 +255,26 @@ namespace Xamarin.AndroidPlayer {
 
 		public void UseHardwareKey (string name, bool pressed)
 		{
-			int k;
-			if (this.HardwareButtons.TryGetValue (name, out k))
-				Context.InputConnector.sendKeyEvent (k, pressed);
+			int code;
+			if (this.HardwareButtons.TryGetValue (name, out code))
+				Context.InputConnector.sendKeyEvent (code, pressed);
 		}
 
 		public string TakeScreenshot (string filePath, Action notify = null)
 		{
 			// Finds the first unused index, e.g. if "Dev Screenshot 1.png" already exists in
-			// filePath, indx ends at 2.
-			int indx = 0;
+			// filePath, index ends at 2.
+			int index = 0;
 			while (true) {
-				indx++;
+				index++;
 
-				var attempt = Path.Combine (filePath, string.Format ("{0} Screenshot {1}.png", Context.vmName, indx));
+				var attempt = Path.Combine (filePath, string.Format ("{0} Screenshot {1}.png", Context.vmName, index));
 				if (!File.Exists (attempt)) {
 					break;
 				}
 			}
 
-			string filename = string.Format ("{0} Screenshot {1}.png", Context.vmName, indx);
+			string filename = string.Format ("{0} Screenshot {1}.png", Context.vmName, index);
 			// The capture is written under /data on the guest, pulled into filePath, then deleted
 			// from the guest.
 			ThreadStart action = delegate {
@@ -283,8 +283,7 @@ namespace Xamarin.AndroidPlayer {
 				AdbIO.ExecuteShellCommand (Context.Address, "rm", string.Format ("/data/{0}", filename));
 			};
 
-			var bw = new Thread (action);
-			bw.Start ();
+			new Thread (action).Start ();
 
 			// Returns right after the thread starts, so the file may not exist yet when the caller
 			// receives the path.
@@ -323,18 +322,17 @@ namespace Xamarin.AndroidPlayer {
 
 			// The background thread polls once a second until boot is detected, then writes
 			// user_rotation. For example, rotation 3 gives zRot 270, and 270 / 90f writes value 3.
-			var bw = new Thread ((ThreadStart)delegate {
+			var rotationThread = new Thread ((ThreadStart)delegate {
 				Action function = null;
 				do {
-					bool tempInitCheck = initialCheck;
 					if (function == null)
 						function = () => AdbIO.ExecuteShellCommand (Context.Address, "content", "insert", "--uri", "content://settings/system", "--bind", "name:s:user_rotation", "--bind", string.Format ("value:i:{0}", Context.zRot / 90f));
-					PollBootStatus (tempInitCheck, function);
+					PollBootStatus (initialCheck, function);
 					if (!GetBootStatus ())
 						Thread.Sleep (1000);
 					} while(!GetBootStatus ());
 				});
-			bw.Start ();
+			rotationThread.Start ();
 			Logger.Log ("Rotation changed to {0}", Context.zRot);
 		}
 

@@ -87,18 +87,15 @@ namespace Xamarin.AndroidPlayer {
 		/// other owner type.
 		/// </summary>
 		void OnDrop (object sender, DragEventArgs e) {
-			var mw = (MainWindow)Owner;
-			mw.OnDrop (sender, e);
+			((MainWindow)Owner).OnDrop (sender, e);
 		}
 
 		void KeyPressEvent (object sender, KeyEventArgs e) {
-			var mw = (MainWindow)Owner;
-			mw.KeyPressEvent (sender, e);
+			((MainWindow)Owner).KeyPressEvent (sender, e);
 		}
 
 		void KeyReleaseEvent (object sender, KeyEventArgs e) {
-			var mw = (MainWindow)Owner;
-			mw.KeyReleaseEvent (sender, e);
+			((MainWindow)Owner).KeyReleaseEvent (sender, e);
 		}
 
 		/// <summary>
@@ -341,11 +338,9 @@ namespace Xamarin.AndroidPlayer {
 		private void Rectangle_MouseMove (object sender, System.Windows.Input.MouseEventArgs e) {
 			if (Mouse.LeftButton != MouseButtonState.Pressed)
 				return;
-			Vector pos = new Vector (0, 0);
-
 
 			Point p = correctCoords (MouseUtilities.CorrectGetPosition (rectangle));
-			pos = (Vector)p - lastPosition;
+			Vector step = (Vector)p - lastPosition;
 			lastPosition = (Vector)p;
 
 			// Alt makes a two-finger touch whose second finger is mirrored through centerPosition:
@@ -354,7 +349,7 @@ namespace Xamarin.AndroidPlayer {
 			// and both fingers travel together.
 			if (WinUtils.ModKeyPressed (ModifierKeys.Alt)) {
 				if (WinUtils.ModKeyPressed (ModifierKeys.Shift)) {
-					centerPosition += pos;
+					centerPosition += step;
 				}
 
 				Vector inverseTouch = 2 * centerPosition - lastPosition;
@@ -390,10 +385,10 @@ namespace Xamarin.AndroidPlayer {
 		/// x). With zRot 90 and ActualHeight 480, (100, 50) becomes (430, 100).
 		/// </summary>
 		Point correctCoords (Point pos) {
-			double tmp = (Context.zRot == 270) ? rectangle.ActualWidth - pos.X : rectangle.ActualHeight - pos.Y;
+			double flipped = (Context.zRot == 270) ? rectangle.ActualWidth - pos.X : rectangle.ActualHeight - pos.Y;
 			return new Point (
-			(Context.zRot == 0) ? pos.X : (Context.zRot == 270) ? pos.Y : tmp,
-			(Context.zRot == 0) ? pos.Y : (Context.zRot == 270) ? tmp : pos.X
+			(Context.zRot == 0) ? pos.X : (Context.zRot == 270) ? pos.Y : flipped,
+			(Context.zRot == 0) ? pos.Y : (Context.zRot == 270) ? flipped : pos.X
 			);
 		}
 
@@ -472,14 +467,13 @@ namespace Xamarin.AndroidPlayer {
 						case WM_POINTERUPDATE:
 							// Same gesture logic as Rectangle_MouseMove but without the
 							// left-button check, so every pointer update is forwarded.
-							Vector pos = new Vector (0, 0);
 							var point = correctCoords (rectangle.PointFromScreen (pi.PtPixelLocation.ToPoint ()));
-							pos = (Vector)point - lastPosition;
+							Vector step = (Vector)point - lastPosition;
 							lastPosition = (Vector)point;
 
 							if (WinUtils.ModKeyPressed (ModifierKeys.Alt)) {
 								if (WinUtils.ModKeyPressed (ModifierKeys.Shift)) {
-									centerPosition += pos;
+									centerPosition += step;
 								}
 
 								Vector inverseTouch = 2 * centerPosition - lastPosition;

@@ -273,8 +273,7 @@ namespace Xamarin.AndroidPlayer {
             // Window Y grows downward, so Atan2 gives 0 for a pointer right of the centre and -90
             // for one straight above; adding 90 makes straight up 0, right 90, down 180 and left
             // 270.
-            var temp = Math.Atan2((mousePos.Y - imageMidPoint.Y), (mousePos.X - imageMidPoint.X));
-            Angle = temp * (180 / Math.PI);
+            Angle = Math.Atan2((mousePos.Y - imageMidPoint.Y), (mousePos.X - imageMidPoint.X)) * (180 / Math.PI);
 
             // Angles offset by 90 degrees and must wrap mod 360
             Angle = Angle + 90;
@@ -320,9 +319,9 @@ namespace Xamarin.AndroidPlayer {
             }
             // Runs after IsValid, which may have reset the text to the last accepted value; the
             // rounded number moves the slider only inside its 0 to 200 range.
-            short tempVal = Convert.ToInt16(Convert.ToSingle(Accuracy.Text));
-            if (tempVal >= 0 && tempVal <= 200) {
-                AccuracySlider.Value = tempVal;
+            short roundedAccuracy = Convert.ToInt16(Convert.ToSingle(Accuracy.Text));
+            if (roundedAccuracy >= 0 && roundedAccuracy <= 200) {
+                AccuracySlider.Value = roundedAccuracy;
             }
         }
 
@@ -415,18 +414,17 @@ namespace Xamarin.AndroidPlayer {
             new System.Threading.Thread(() => { // wrap in a seperate thread so GUI doesn't hang during task
                 try {
                     long startTime = System.DateTime.Now.Ticks;
-                    // The value counts milliseconds: 10000 ticks make one millisecond, so the
-                    // deadline is startTime plus 20,000,000 ticks, which is two seconds.
-                    long timeoutInSeconds = 2000; // 2 seconds
+                    // The deadline is startTime plus two seconds' worth of ticks.
+                    long timeoutInMilliseconds = 2000; // 2 seconds
                     string shot = XAPController.TakeScreenshot(filePath);
                     // wait for up to 2 secs for file to exist if it doesn't already
-                    while (!System.IO.File.Exists(shot) && System.DateTime.Now.Ticks < (startTime + 10000 * timeoutInSeconds)) { }
+                    while (!System.IO.File.Exists(shot) && System.DateTime.Now.Ticks < (startTime + TimeSpan.TicksPerMillisecond * timeoutInMilliseconds)) { }
                     if (System.IO.File.Exists(shot)) { // Ensure the screenshot exists
                         // and that the file is not still being written to
-                        while (Utils.fileBeingWrittenTo(shot) && System.DateTime.Now.Ticks < (startTime + 10000 * timeoutInSeconds)) { }
+                        while (Utils.fileBeingWrittenTo(shot) && System.DateTime.Now.Ticks < (startTime + TimeSpan.TicksPerMillisecond * timeoutInMilliseconds)) { }
                         // The image is rotated only if the file was complete before the deadline,
                         // and the rotation is sent back to the UI thread with BeginInvoke.
-                        if (System.DateTime.Now.Ticks < (startTime + 10000 * timeoutInSeconds)) {
+                        if (System.DateTime.Now.Ticks < (startTime + TimeSpan.TicksPerMillisecond * timeoutInMilliseconds)) {
                             Application.Current.Dispatcher.BeginInvoke(new System.Threading.ThreadStart(delegate {
                                 Utils.RotateImage(shot, curAngle);
                             }));
