@@ -85,21 +85,21 @@ namespace Xamarin.AndroidPlayer
 
 
 			/* Configure the server */
-			List<DHCPServer> dhcpserver_other = GetDHCPs ().Where (x => x.NetworkName != null).ToList ();
+			List<DHCPServer> namedServers = GetDHCPs ().Where (x => x.NetworkName != null).ToList ();
 			// Only servers on this interface's VirtualBox network are kept. When that network name
 			// is null, servers whose name contains the adapter name are kept instead.
-			List<DHCPServer> dhcpservers_st = dhcpserver_other.Where (x => x.NetworkName.Equals (i.VBoxNetworkName) || i.VBoxNetworkName == null && x.NetworkName.Contains (i.Name)).ToList ();
+			List<DHCPServer> sameNetwork = namedServers.Where (x => x.NetworkName.Equals (i.VBoxNetworkName) || i.VBoxNetworkName == null && x.NetworkName.Contains (i.Name)).ToList ();
 			Logger.Log ("DHCPs on '{0}' - '{1}'", i.VBoxNetworkName, i.Name);
-			List<DHCPServer> dhcpservers_unsuitable = dhcpservers_st.Where (x => !IsDHCPServerSuitable (x)).ToList ();
+			List<DHCPServer> unsuitableServers = sameNetwork.Where (x => !IsDHCPServerSuitable (x)).ToList ();
 
 			/* Remove unsuitable DHCP servers*/
-			dhcpservers_unsuitable.ForEach (x => VBoxManage (new string[] { "dhcpserver", "remove", "--netname", x.NetworkName }, null));
+			unsuitableServers.ForEach (x => VBoxManage (new string[] { "dhcpserver", "remove", "--netname", x.NetworkName }, null));
 
 			/* Search a suitable DHCP server */
-			DHCPServer dhcpserver_st = dhcpservers_st.FirstOrDefault (x => IsDHCPServerSuitable (x));
+			DHCPServer suitableServer = sameNetwork.FirstOrDefault (x => IsDHCPServerSuitable (x));
 			// Enabling is addressed by interface name (--ifname), not by the found server's
 			// network name.
-			if (dhcpserver_st != null)
+			if (suitableServer != null)
 			{
 				/* Enable Disabled DHCP server */
 				VBoxManage (new string[] { "dhcpserver", "modify", "--ifname", i.Name, "--enable" }, null);

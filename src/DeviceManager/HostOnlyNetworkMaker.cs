@@ -70,10 +70,10 @@ namespace Xamarin.AndroidPlayer
 
             // Servers without a network name are dropped first, so the Equals and Contains calls
             // below never see null.
-            List<VBoxIO.DHCPServer> serversOnIF = VBoxIO.GetDHCPs().Where(x => x.NetworkName != null).ToList();
+            List<VBoxIO.DHCPServer> namedServers = VBoxIO.GetDHCPs().Where(x => x.NetworkName != null).ToList();
             // Matches by VirtualBox network name or, when the interface has none, by any server
             // whose network name contains the interface name.
-            List<VBoxIO.DHCPServer> sameNetwork = serversOnIF.Where(x => x.NetworkName.Equals(i.VBoxNetworkName) || (i.VBoxNetworkName == null && x.NetworkName.Contains(i.Name))).ToList();
+            List<VBoxIO.DHCPServer> sameNetwork = namedServers.Where(x => x.NetworkName.Equals(i.VBoxNetworkName) || (i.VBoxNetworkName == null && x.NetworkName.Contains(i.Name))).ToList();
             Logger.Log("DHCPs on '{0}' - '{1}'", i.VBoxNetworkName, i.Name);
             List<VBoxIO.DHCPServer> unsuitableServers = sameNetwork.Where(x => !IsDHCPServerSuitable(x)).ToList();
 

@@ -175,20 +175,19 @@ namespace Xamarin.AndroidPlayer
         private void OnDetailsClick(object sender, RoutedEventArgs e)
         {
             var item = (MenuItem)sender;
-            var button = (InstalledDevice)item.DataContext;
+            var device = (InstalledDevice)item.DataContext;
             // Replaces a details window that was shown and is no longer loaded, so Show gets a live
             // window instead of a closed one.
             if (deviceInfo.IsValueCreated && !deviceInfo.Value.IsLoaded) deviceInfo = new Lazy<DeviceInfo>();
-            deviceInfo.Value.Show(button);
+            deviceInfo.Value.Show(device);
         }
 
         private void OnPlayClick(object sender, RoutedEventArgs e)
         {
-            var item = (Button)sender;
             // The button's DataContext is the InstalledDevice of its list row in the item
             // template.
-            var button = (InstalledDevice)((Button)sender).DataContext;
-            button.StartDevice();
+            var device = (InstalledDevice)((Button)sender).DataContext;
+            device.StartDevice();
         }
 
         private void UpdateInstalledView()
@@ -295,9 +294,9 @@ namespace Xamarin.AndroidPlayer
         private void OnDuplicateClick(object sender, RoutedEventArgs args)
         {
             var item = (MenuItem)sender;
-            var button = (InstalledDevice)item.DataContext;
+            var device = (InstalledDevice)item.DataContext;
             // For example, a device named "Pixel" offers "Pixel Copy".
-            var nextText = $"{button.Name} Copy";
+            var nextText = $"{device.Name} Copy";
             bool shouldContinue = true;
             // After an XAPSystemIOException the dialog reopens with the name the user last typed.
             // Success breaks out and cancel ends the loop; other exception types propagate.
@@ -309,7 +308,7 @@ namespace Xamarin.AndroidPlayer
                 {
                     try
                     {
-                        XAPSystemIO.DuplicateDevice(button, createUIDialog.DesiredMachineName);
+                        XAPSystemIO.DuplicateDevice(device, createUIDialog.DesiredMachineName);
                     }
                     catch (XAPSystemIOException e)
                     {
@@ -331,8 +330,8 @@ namespace Xamarin.AndroidPlayer
         private void OnRenameClick(object sender, RoutedEventArgs args)
         {
             var item = (MenuItem)sender;
-            var button = (InstalledDevice)item.DataContext;
-            var nextText = button.Name;
+            var device = (InstalledDevice)item.DataContext;
+            var nextText = device.Name;
             bool shouldContinue = true;
             // Same retry loop as duplicate, but only VirtualBoxException reopens the dialog, and
             // the lists refresh only after a successful rename.
@@ -344,7 +343,7 @@ namespace Xamarin.AndroidPlayer
                 {
                     try
                     {
-                        XAPSystemIO.RenameDevice(button, createUIDialog.DesiredMachineName);
+                        XAPSystemIO.RenameDevice(device, createUIDialog.DesiredMachineName);
                         UpdateManifestView();
                     }
                     catch (VirtualBoxException e)
@@ -365,13 +364,13 @@ namespace Xamarin.AndroidPlayer
         private void OnDeleteClick(object sender, RoutedEventArgs args)
         {
             var item = (MenuItem)sender;
-            var button = (InstalledDevice)item.DataContext;
+            var device = (InstalledDevice)item.DataContext;
             bool isRunning;
             try
             {
                 // If the running check itself fails, the delete is abandoned, as if the device
                 // were running.
-                isRunning = VBoxIO.VMIsRunning(button.UUID);
+                isRunning = VBoxIO.VMIsRunning(device.UUID);
             }
             catch (Exception e)
             {
@@ -388,7 +387,7 @@ namespace Xamarin.AndroidPlayer
             try
             {
                 // Removal goes by display name, while the running check above used the UUID.
-                XAPSystemIO.RemoveNamedDevice(button.Name);
+                XAPSystemIO.RemoveNamedDevice(device.Name);
                 UpdateManifestView();
             }
             catch (Exception e)
@@ -401,14 +400,14 @@ namespace Xamarin.AndroidPlayer
         private void OnFactoryResetClick(object sender, RoutedEventArgs args)
         {
             var item = (MenuItem)sender;
-            var button = (InstalledDevice)item.DataContext;
+            var device = (InstalledDevice)item.DataContext;
             // Resetting is refused while the device runs, or when the running check fails, as the
             // delete does. After the confirmation, only XAPSystemIOException is caught, and the
             // lists are not refreshed.
             bool isRunning;
             try
             {
-                isRunning = VBoxIO.VMIsRunning(button.UUID);
+                isRunning = VBoxIO.VMIsRunning(device.UUID);
             }
             catch (Exception e)
             {
@@ -417,7 +416,7 @@ namespace Xamarin.AndroidPlayer
             }
             if (isRunning)
             {
-                WinUtils.InformUser("Running Device", $"Can't factory reset a running device, please stop {button.Name} before retrying.", "Xamarin Android Player");
+                WinUtils.InformUser("Running Device", $"Can't factory reset a running device, please stop {device.Name} before retrying.", "Xamarin Android Player");
                 return;
             }
             bool okpressed = WinUtils.QuestionUser("Factory Reset Confirmation", "A factory reset will delete any data/applications installed on the device.\nAre you sure you want to factory reset this device?",
@@ -425,7 +424,7 @@ namespace Xamarin.AndroidPlayer
             if (!okpressed) return;
             try
             {
-                XAPSystemIO.FactoryReset(button);
+                XAPSystemIO.FactoryReset(device);
                 WinUtils.InformUser("Factory Reset Successful", "The device was successfully reset to factory settings.", "Xamarin Android Player");
             }
             catch (XAPSystemIOException xiox)
@@ -512,7 +511,7 @@ namespace Xamarin.AndroidPlayer
                             {
                                 if (lockTaken) Monitor.Exit(DownloadsInProgressLock);
                             }
-                            WinUtils.InformUser("File Name Invalid", ex.Message.ToString(), "Xamarin Android Player");
+                            WinUtils.InformUser("File Name Invalid", ex.Message, "Xamarin Android Player");
                         }
                     }
                     else {

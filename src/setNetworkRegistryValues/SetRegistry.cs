@@ -24,8 +24,6 @@ namespace Xamarin.AndroidPlayer
 		
 		static void FlipAdapter()
 		{
-			ManagementObject managementObject = new ManagementObject();
-
 			string        wqlQuery   = "SELECT DeviceID, ProductName, Description, NetEnabled FROM Win32_NetworkAdapter WHERE DeviceID={0}";
 			wqlQuery = string.Format (wqlQuery, DeviceID);
 			Logger.Log("Sending query: {0}", wqlQuery);
